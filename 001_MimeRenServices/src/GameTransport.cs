@@ -50,7 +50,7 @@ public static class GameTransport
     {
         Stop();
         const int TransportProtocol = 2;
-        const string gameHost = "203.0.113.10";
+        var gameHost = ClientConfiguration.GameHost;
         const string relayTarget = "play.server.example:25565";
         // The name is checked before any network call: 1 to 16 ASCII letters, digits or
         // underscores.
@@ -65,7 +65,7 @@ public static class GameTransport
             try { using var request=new HttpRequestMessage(HttpMethod.Get,new Uri(ClientConfiguration.Origin,"/api/client/autologin/transport"));using var response=await http.SendAsync(request,cancel.Token);response.EnsureSuccessStatusCode();reply=await response.Content.ReadFromJsonAsync<Config>(cancel.Token);break; }
             catch (OperationCanceledException ex) when(cancel.IsCancellationRequested){if(attempt==1)throw new TimeoutException("Güvenli oyun bağlantısı hazırlanırken sunucu yanıt vermedi. Lütfen tekrar dene. Sorun sürerse destek ekibine rapor kodunu ilet.",ex);}
         }
-        // The reply must match the fixed host, port 5001 and one of two targets, and carry a
+        // The reply must match the configured host, port 5001 and one of two targets, and carry a
         // 64-char lowercase hex key hash, or nothing starts.
         if (reply is null || reply.Protocol != TransportProtocol || reply.Host != gameHost ||
             (reply.Target != $"{gameHost}:5000" && reply.Target != relayTarget) || reply.Port != 5001 || !Regex.IsMatch(reply.SpkiSha256??"","^[a-f0-9]{64}$")) throw new InvalidDataException("Güvenli sunucu bağlantısı yapılandırılamadı.");
