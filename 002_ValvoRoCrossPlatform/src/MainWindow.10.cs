@@ -4,8 +4,13 @@ namespace ValvoRo.CrossPlatform;
 
 public sealed partial class MainWindow
 {
-    private sealed partial class ChatThread
+    private sealed partial class ChatOverlay
     {
+        // This half names the overlay's owner, activity check and send-state update its own way.
+        private global::ValvoRo.CrossPlatform.MainWindow window => owner;
+        private bool IsCurrent() => IsActive();
+        private void UpdateSendState() => UpdateSendEnabled();
+
         /// <summary>
         /// Reentrant calls while a load is in flight are dropped, not queued; a second "older"
         /// click during a load does nothing.

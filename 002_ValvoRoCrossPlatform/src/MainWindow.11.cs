@@ -47,6 +47,15 @@ public sealed partial class MainWindow : Window
         await RenderContent();
     }
 
+    /// <summary>
+    /// Re-shows the discovery page, so it reflects what is installed now.
+    /// </summary>
+    private Task RenderContent()
+    {
+        Discovery();
+        return Task.CompletedTask;
+    }
+
     private async Task LoadContentIcon(JsonElement icon, Border logo, int current)
     {
         var uri = new Uri(icon.GetString()!);
@@ -106,12 +115,12 @@ public sealed partial class MainWindow : Window
 
     private void RenderFriends(Grid root, System.Threading.Tasks.Task? poll)
     {
-        var search = TextBox("Arkadaş ara...", "WaterTheme");
+        var scroll = new ScrollViewer { [Grid.RowProperty] = 2 };
+        var search = Input("Arkadaş ara...", "WaterTheme");
         search.Text = friendSearch;
         // Redraw promptly while typing, but without entering the network polling path.
         search.TextChanged += (_, _) => { friendSearch = search.Text ?? ""; Redraw(); };
         Grid.SetRow(search, 1);
-        var scroll = new ScrollViewer { [Grid.RowProperty] = 2 };
         // Refresh reaches the chat service before drawing. Redraw only rebuilds from data already
         // held.
         async Task Refresh()
@@ -120,133 +129,7 @@ public sealed partial class MainWindow : Window
             Redraw();
         }
 
-        void Redraw()
-        {
-            bool requests = friendFilter == "requests";
-            var source = requests
-                ? chat?.Friends?.Requests
-                : chat?.Friends?.Friends;
-            // With no friend data, preview mode shows sample friends and normal mode shows none.
-            source ??= Program.Preview
-                ? [new ChatClient.FriendPresence("Luna", true, "smp", null, null, false),
-                   new ChatClient.FriendPresence("Ada", false, null, null, null, true),
-                   new ChatClient.FriendPresence("Ekin", false, null, null, null, false)]
-                : Array.Empty<ChatClient.FriendPresence>();
-            // An empty search matches every name. "Online" also counts friends who are only in the
-            // client. "Unread" matches nothing when there is no chat client.
-            var visibleSource = source.Where(f => f.Name.Contains(friendSearch, StringComparison.OrdinalIgnoreCase)
-                && (friendFilter != "online" || f.Online || f.InClient)
-                && (friendFilter != "unread" || chat?.Conversations.Any(c => c.Name.Equals(f.Name, StringComparison.OrdinalIgnoreCase) && c.Unread > 0) == true));
-            // Without a chat client the filtered order is kept unchanged.
-            var visible = chat?.OrderFriends(visibleSource, f => f.Name, f => f.Online, f => f.InClient)
-                ?? visibleSource;
-            bool cards = settings.FriendLayout == "cards";
-            var list = new Grid { ColumnDefinitions = new ColumnDefinitions(cards ? "*,*,*" : "*"),
-                ColumnSpacing = 12, RowSpacing = 12 };
-            int count = 0;
-            foreach (var f in visible)
-            {
-                var row = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), ColumnSpacing = 10 };
-                var head = Head(f.SkinTexture);
-                head.Width = 44; head.Height = 44;
-                row.Children.Add(head);
-                var person = Stack();
-                person.Spacing = 4;
-                person.Children.Add(Text(f.Name, 14, "#EDF5F5"));
-                person.Children.Add(Text(f.Online ? $"Oyunda · {f.Server}"
-                    : f.InClient ? "Client" : LastSeen(f.LastSeen), 11,
-                    f.Online || f.InClient ? "#73D9AE" : "#91A5AC"));
-                var local = chat?.Conversations.FirstOrDefault(c => c.Name.Equals(f.Name, StringComparison.OrdinalIgnoreCase));
-                if (local?.Unread > 0) person.Children.Add(Text($"{local.Unread} okunmamış · {local.LastText}", 11, "#83DBB7"));
-                Grid.SetColumn(person, 1);
-                row.Children.Add(person);
-                var actions = Row();
-                Control identityBlock;
-                if (requests)
-                {
-                    actions.Children.Add(Button("Kabul et", async () =>
-                    {
-                        if (chat is not null && await chat.AnswerRequest(f.Name, true)) await Refresh();
-                    }));
-                    actions.Children.Add(Button("Reddet", async () =>
-                    {
-                        if (chat is not null && await chat.AnswerRequest(f.Name, false)) await Refresh();
-                    }));
-                }
-                else
-                {
-                    actions.Children.Add(Button("Sohbeti aç →", async () =>
-                    {
-                        if (chat is not null) await chat.Open(f.Name);
-                        page = "Messages"; await Safe(Render);
-                    }));
-                    // The empty handler is intentional; the menu opens through the Click handler
-                    // attached below.
-                    var more = Button("⋯", () => { });
-                    var pin = new MenuItem { Header = chat?.Preferences.Pinned(f.Name) == true ? "Sabitlemeyi kaldır" : "Sabitle" };
-                    pin.Click += (_, _) => chat?.TogglePreference(f.Name, true);
-                    var mute = new MenuItem { Header = chat?.Preferences.Muted(f.Name) == true ? "Sesi aç" : "Sessize al" };
-                    mute.Click += (_, _) => chat?.TogglePreference(f.Name, false);
-                    var remove = new MenuItem { Header = "Arkadaşlıktan çıkar" };
-                    remove.Click += (_, _) => ConfirmRemove(f.Name);
-                    // Join needs the friend online, the game running, and server support for
-                    // friend management.
-                    var join = new MenuItem { Header = "Sunucuya katıl", IsEnabled = f.Online && game.Running && chat?.Friends?.ManagementSupported == true };
-                    join.Click += async (_, _) =>
-                    {
-                        if (chat is not null) Notice(await chat.RequestJoin(f.Name)
-                            ? "Sunucu daveti gönderildi." : "Davet gönderilemedi; sunucu API'si uyumsuz.");
-                    };
-                    more.ContextMenu = new ContextMenu { ItemsSource = new[] { pin, mute, join, remove } };
-                    more.Click += (_, _) => more.ContextMenu.Open(more);
-                    if (cards)
-                    {
-                        Grid.SetColumn(more, 2);
-                        row.Children.Add(more);
-                    }
-                    else
-                    {
-                        actions.Children.Add(more);
-                    }
-                    if (f.Online)
-                    {
-                        var joinButton = Button("Sunucuya katıl", async () =>
-                        {
-                            if (chat is not null) Notice(await chat.RequestJoin(f.Name)
-                                ? "Sunucu daveti gönderildi." : "Davet gönderilemedi; sunucu API'si uyumsuz.");
-                        });
-                        joinButton.IsEnabled = game.Running && chat?.Friends?.ManagementSupported == true;
-                        actions.Children.Add(joinButton);
-                    }
-                }
-                if (cards)
-                {
-                    var column = Stack();
-                    column.Children.Add(row);
-                    column.Children.Add(actions);
-                    identityBlock = column;
-                }
-                else
-                {
-                    Grid.SetColumn(actions, 2);
-                    row.Children.Add(actions);
-                    identityBlock = row;
-                }
-                var card = Card(identityBlock);
-                card.Background = Brush("#1F2D32"); card.Padding = new(18); if (cards) card.MinHeight = 140;
-                card.CornerRadius = new(12);
-                Grid.SetColumn(card, cards ? count % 3 : 0);
-                // Cards fill three columns row by row. For example, the fifth card (count 4) goes
-                // to column 1, row 1. The list view uses one row per friend.
-                Grid.SetRow(card, cards ? count / 3 : count);
-                list.RowDefinitions.Add(new(GridLength.Auto));
-                list.Children.Add(card); count++;
-            }
-            // Until friend data arrives, the chat status or a loading text is shown in place of
-            // the "no match" message.
-            if (count == 0) list.Children.Add(Text(chat?.Friends is null ? chat?.Status ?? "Arkadaşlar yükleniyor…" : "Bu filtrede arkadaş yok.", 13, "#98AFB7"));
-            scroll.Content = list;
-        }
+        void Redraw() => FillFriends(scroll);
 
         for (int i = 0; i < 4; i++)
         {
@@ -280,4 +163,144 @@ public sealed partial class MainWindow : Window
         _ = Safe(Refresh);
     }
 
+
+    /// <summary>
+    /// The friends list both friends pages draw into the scroller they give. It only rebuilds from
+    /// data already held; Refresh reaches the chat service first.
+    /// </summary>
+    private static ChatClient.FriendPresence[] PreviewFriends =>
+        [new ChatClient.FriendPresence("Luna", true, "smp", null, null, false),
+         new ChatClient.FriendPresence("Ada", false, null, null, null, true),
+         new ChatClient.FriendPresence("Ekin", false, null, null, null, false)];
+    private void FillFriends(ScrollViewer scroll)
+    {
+        async Task Refresh()
+        {
+            if (chat is not null) await chat.Refresh();
+            FillFriends(scroll);
+        }
+
+        bool requests = friendFilter == "requests";
+        var source = requests
+            ? chat?.Friends?.Requests
+            : chat?.Friends?.Friends;
+        // With no friend data, preview mode shows sample friends and normal mode shows none.
+        source ??= Program.Preview
+            ? PreviewFriends
+            : Array.Empty<ChatClient.FriendPresence>();
+        // An empty search matches every name. "Online" also counts friends who are only in the
+        // client. "Unread" matches nothing when there is no chat client.
+        var visibleSource = source.Where(f => f.Name.Contains(friendSearch, StringComparison.OrdinalIgnoreCase)
+            && (friendFilter != "online" || f.Online || f.InClient)
+            && (friendFilter != "unread" || chat?.Conversations.Any(c => c.Name.Equals(f.Name, StringComparison.OrdinalIgnoreCase) && c.Unread > 0) == true));
+        // Without a chat client the filtered order is kept unchanged.
+        var visible = chat?.OrderFriends(visibleSource, f => f.Name, f => f.Online, f => f.InClient)
+            ?? visibleSource;
+        bool cards = settings.FriendLayout == "cards";
+        var list = new Grid { ColumnDefinitions = new ColumnDefinitions(cards ? "*,*,*" : "*"),
+            ColumnSpacing = 12, RowSpacing = 12 };
+        int count = 0;
+        foreach (var f in visible)
+        {
+            var row = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"), ColumnSpacing = 10 };
+            var head = Head(f.SkinTexture);
+            head.Width = 44; head.Height = 44;
+            row.Children.Add(head);
+            var person = Stack();
+            person.Spacing = 4;
+            person.Children.Add(Text(f.Name, 14, "#EDF5F5"));
+            person.Children.Add(Text(f.Online ? $"Oyunda · {f.Server}"
+                : f.InClient ? "Client" : LastSeen(f.LastSeen), 11,
+                f.Online || f.InClient ? "#73D9AE" : "#91A5AC"));
+            var local = chat?.Conversations.FirstOrDefault(c => c.Name.Equals(f.Name, StringComparison.OrdinalIgnoreCase));
+            if (local?.Unread > 0) person.Children.Add(Text($"{local.Unread} okunmamış · {local.LastText}", 11, "#83DBB7"));
+            Grid.SetColumn(person, 1);
+            row.Children.Add(person);
+            var actions = Row();
+            Control identityBlock;
+            if (requests)
+            {
+                actions.Children.Add(Button("Kabul et", async () =>
+                {
+                    if (chat is not null && await chat.AnswerRequest(f.Name, true)) await Refresh();
+                }));
+                actions.Children.Add(Button("Reddet", async () =>
+                {
+                    if (chat is not null && await chat.AnswerRequest(f.Name, false)) await Refresh();
+                }));
+            }
+            else
+            {
+                actions.Children.Add(Button("Sohbeti aç →", async () =>
+                {
+                    if (chat is not null) await chat.Open(f.Name);
+                    await Chat(f.Name);
+                }));
+                // The empty handler is intentional; the menu opens through the Click handler
+                // attached below.
+                var more = Button("⋯", () => { });
+                var pin = new MenuItem { Header = chat?.Preferences.Pinned(f.Name) == true ? "Sabitlemeyi kaldır" : "Sabitle" };
+                pin.Click += (_, _) => chat?.TogglePreference(f.Name, true);
+                var mute = new MenuItem { Header = chat?.Preferences.Muted(f.Name) == true ? "Sesi aç" : "Sessize al" };
+                mute.Click += (_, _) => chat?.TogglePreference(f.Name, false);
+                var remove = new MenuItem { Header = "Arkadaşlıktan çıkar" };
+                remove.Click += (_, _) => ConfirmRemove(f.Name);
+                // Join needs the friend online, the game running, and server support for
+                // friend management.
+                var join = new MenuItem { Header = "Sunucuya katıl", IsEnabled = f.Online && game.Running && chat?.Friends?.ManagementSupported == true };
+                join.Click += async (_, _) =>
+                {
+                    if (chat is not null) Notice(await chat.RequestJoin(f.Name)
+                        ? "Sunucu daveti gönderildi." : "Davet gönderilemedi; sunucu API'si uyumsuz.");
+                };
+                more.ContextMenu = new ContextMenu { ItemsSource = new[] { pin, mute, join, remove } };
+                more.Click += (_, _) => more.ContextMenu.Open(more);
+                if (cards)
+                {
+                    Grid.SetColumn(more, 2);
+                    row.Children.Add(more);
+                }
+                else
+                {
+                    actions.Children.Add(more);
+                }
+                if (f.Online)
+                {
+                    var joinButton = Button("Sunucuya katıl", async () =>
+                    {
+                        if (chat is not null) Notice(await chat.RequestJoin(f.Name)
+                            ? "Sunucu daveti gönderildi." : "Davet gönderilemedi; sunucu API'si uyumsuz.");
+                    });
+                    joinButton.IsEnabled = game.Running && chat?.Friends?.ManagementSupported == true;
+                    actions.Children.Add(joinButton);
+                }
+            }
+            if (cards)
+            {
+                var column = Stack();
+                column.Children.Add(row);
+                column.Children.Add(actions);
+                identityBlock = column;
+            }
+            else
+            {
+                Grid.SetColumn(actions, 2);
+                row.Children.Add(actions);
+                identityBlock = row;
+            }
+            var card = Card(identityBlock);
+            card.Background = Brush("#1F2D32"); card.Padding = new(18); if (cards) card.MinHeight = 140;
+            card.CornerRadius = new(12);
+            Grid.SetColumn(card, cards ? count % 3 : 0);
+            // Cards fill three columns row by row. For example, the fifth card (count 4) goes
+            // to column 1, row 1. The list view uses one row per friend.
+            Grid.SetRow(card, cards ? count / 3 : count);
+            list.RowDefinitions.Add(new(GridLength.Auto));
+            list.Children.Add(card); count++;
+        }
+        // Until friend data arrives, the chat status or a loading text is shown in place of
+        // the "no match" message.
+        if (count == 0) list.Children.Add(Text(chat?.Friends is null ? chat?.Status ?? "Arkadaşlar yükleniyor…" : "Bu filtrede arkadaş yok.", 13, "#98AFB7"));
+        scroll.Content = list;
+    }
 }

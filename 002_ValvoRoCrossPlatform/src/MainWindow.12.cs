@@ -120,22 +120,29 @@ public sealed partial class MainWindow : Window
         foreach(var n in entries)
         {
             var version = n.GetProperty("version").GetString() ?? "";
-            var content = Stack();
-            content.Spacing = 12;
-            content.Children.Add(Text(version, 16, "#F0F5F3"));
-            content.Children.Add(Text(n.GetProperty("title").GetString() ?? "", 17, "#D4E2E1"));
-            var body=Stack();
-            body.Children.Add(new Border{Height=1,Background=Brush("#2B383B"),Margin=new Thickness(0,22,0,6)});
-            var note=Text(n.GetProperty("content").GetString()??"",13,"#B7C7CE");note.LineHeight=23;body.Children.Add(note);
-            body.Children.Add(Text(version,11,"#98AFB7"));
-            // Only the first entry, the newest after sorting, starts expanded.
-            var expanded=new Expander{Header=content,Content=body,IsExpanded=index==0,HorizontalContentAlignment=HorizontalAlignment.Stretch};
-            list.Children.Add(Card(expanded));
+            list.Children.Add(ReleaseCard(version, n.GetProperty("title").GetString() ?? "", n.GetProperty("content").GetString()??"", index));
             index++;
         }
         // Because the list is sorted newest first, entries[0] is the latest version. With no
         // entries the label is cleared.
         count.Text = entries.Length + " sürüm notu"; latest.Text = entries.Length == 0 ? "" : entries[0].GetProperty("version").GetString();
         if(entries.Length==0)list.Children.Add(Text("Henüz güncelleme notu yok.",13,"#98AFB7"));
+    }
+    /// <summary>
+    /// One release note card: version and title as the header, the note below.
+    /// </summary>
+    private Border ReleaseCard(string version, string title, string text, int index)
+    {
+        var content = Stack();
+        content.Spacing = 12;
+        content.Children.Add(Text(version, 16, "#F0F5F3"));
+        content.Children.Add(Text(title, 17, "#D4E2E1"));
+        var body=Stack();
+        body.Children.Add(new Border{Height=1,Background=Brush("#2B383B"),Margin=new Thickness(0,22,0,6)});
+        var note=Text(text,13,"#B7C7CE");note.LineHeight=23;body.Children.Add(note);
+        body.Children.Add(Text(version,11,"#98AFB7"));
+        // Only the first entry, the newest after sorting, starts expanded.
+        var expanded=new Expander{Header=content,Content=body,IsExpanded=index==0,HorizontalContentAlignment=HorizontalAlignment.Stretch};
+        return Card(expanded);
     }
 }

@@ -56,7 +56,7 @@ public sealed partial class MainWindow : Window
         ToolTip.SetTip(back, "Arkadaşlara dön");
         if (MacDesign)
         {
-            back.Content = new Path { Data = Geometry.Parse("M7 1 L2 6 L7 11"), Stroke = Brush("#E2E4E8"), StrokeThickness = 1.7, Width = 7, Height = 11, Stretch = Stretch.Uniform };
+            back.Content = new Avalonia.Controls.Shapes.Path { Data = Geometry.Parse("M7 1 L2 6 L7 11"), Stroke = Brush("#E2E4E8"), StrokeThickness = 1.7, Width = 7, Height = 11, Stretch = Stretch.Uniform };
             back.Width = back.Height = 28;
             back.HorizontalContentAlignment = HorizontalAlignment.Center;
             back.VerticalContentAlignment = VerticalAlignment.Center;
@@ -188,6 +188,9 @@ public sealed partial class MainWindow : Window
         older.HorizontalAlignment = HorizontalAlignment.Center;
         older.Classes.Add("quiet");
         older.IsEnabled = chat is not null;
+        // The chat's state is one ChatOverlay, made from the locals above; the names this method
+        // calls (Older, Say, ChatBack, Open, Render) forward to it.
+        var thread = chatThread = new ChatOverlay { owner = this, chatGeneration = chatGeneration, overlay = overlay, peer = peer, options = options, send = send, draft = draft, error = error, scroll = scroll, history = messages, older = older, loaded = loaded, loading = loading, sending = sending, firstLoad = firstLoad, requestId = requestId, lastSentText = lastSentText, lastTyping = lastTyping };
         // Draws the empty history before the first load.
         Render();
         draft.TextChanged += delegate(object? sender, Avalonia.Controls.TextChangedEventArgs e)
@@ -196,8 +199,11 @@ public sealed partial class MainWindow : Window
             // Typing notices go out at most once every 3 seconds and are fire-and-forget; edits at
             // 0s, 1s and 2.9s send one notice, and an edit at 3s sends the next. Text equal to the
             // last sent message sends nothing.
-            if (!Equals(text, lastSentText) && DateTimeOffset.UtcNow - lastTyping >= TimeSpan.FromSeconds(3)) { lastTyping = DateTimeOffset.UtcNow; _ = chat.SendTyping(peer); }
+            if (!Equals(text, thread.lastSentText) && DateTimeOffset.UtcNow - thread.lastTyping >= TimeSpan.FromSeconds(3)) { thread.lastTyping = DateTimeOffset.UtcNow; _ = chat.SendTyping(peer); }
         };
+        // The overlay keeps the draft per friend and enables Send only for a draft with text.
+        draft.TextChanged += thread.OnDraftChanged;
+        thread.UpdateSendEnabled();
         send.Click += delegate(object? sender, RoutedEventArgs e) { _ = Say(); };
         BindChatKeyboard(draft, Say);
         overlay.KeyDown += delegate(object? sender, Avalonia.Input.KeyEventArgs e) { if (e.Key == Avalonia.Input.Key.Escape) { e.Handled = true; ChatBack(); } };
@@ -206,5 +212,104 @@ public sealed partial class MainWindow : Window
         await refreshChat();
         // Focus waits until the first load has finished.
         draft.Focus();
+    }
+
+    /// <summary>
+    /// The chat on screen, built by Chat(peer).
+    /// </summary>
+    private ChatOverlay? chatThread;
+    private bool joining;
+    /// <summary>
+    /// Conversations closed here, by name in any case. Reopening asks the chat service to open the
+    /// conversation again.
+    /// </summary>
+    private readonly HashSet<string> closedFor = new(StringComparer.OrdinalIgnoreCase);
+    private Task Older() => chatThread?.LoadOlderSafely() ?? Task.CompletedTask;
+    private Task Say() => chatThread?.SendMessage() ?? Task.CompletedTask;
+    private void ChatBack() { if (chatThread is { } thread) thread.OnBack(); else CloseChat(true); }
+    /// <summary>
+    /// The history load behind every refresh. A refresh made for an earlier opening (the generation
+    /// has moved on since) or for another friend loads nothing.
+    /// </summary>
+    private Task Open(int now, string peer, int opened) => now == opened && chatThread is { } thread && Same(thread.peer, peer) ? thread.Refresh() : Task.CompletedTask;
+    /// <summary>
+    /// Draws the messages loaded so far.
+    /// </summary>
+    private void Render() { if (chatThread is { } thread) RenderChatMessages(thread.history, thread.loaded, session?.Username ?? "Atlas"); }
+    /// <summary>
+    /// Names match ordinally, ignoring case, as the chat overlay matches its peer.
+    /// </summary>
+    private static bool Same(string? a, string? b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+    private void ChatError(string text)
+    {
+        if (chatThread is not { } thread) return;
+        thread.error.Text = text;
+        thread.error.IsVisible = true;
+    }
+    /// <summary>
+    /// Bumping the generation makes every pending load of the page on screen stale.
+    /// </summary>
+    private void Generation() => generation++;
+    /// <summary>
+    /// Shows the selected page again; a chat opens anew for the same friend.
+    /// </summary>
+    private async Task Selected()
+    {
+        switch (selected)
+        {
+            case "chat" when chatThread is { } thread: await Chat(thread.peer); break;
+            case "friends": Friends(); break;
+            case "home": Home(); break;
+            case "discover": Discovery(); break;
+            case "updates": Updates(); break;
+            case "settings": Settings(); break;
+            case "profile": Profile(); break;
+            default: Login(); break;
+        }
+    }
+    /// <summary>
+    /// Closes the conversation here and goes back to the friends list.
+    /// </summary>
+    private Task Close(string peer)
+    {
+        closedFor.Add(peer);
+        ChatBack();
+        return Task.CompletedTask;
+    }
+    private async Task Reopen(string peer)
+    {
+        await Safe(async () => { if (chat is not null) await chat.Open(peer); });
+        closedFor.Remove(peer);
+        if (refreshChat is not null) await refreshChat();
+    }
+
+    /// <summary>
+    /// Which running command a second one must wait for.
+    /// </summary>
+    private enum AsyncKey { Close }
+    /// <summary>
+    /// A menu command running an async action. It does nothing while it already runs, or while
+    /// another command with the same key runs.
+    /// </summary>
+    private sealed class AsyncCommand(Func<Task> action, AsyncKey? key = null) : System.Windows.Input.ICommand
+    {
+        private static readonly HashSet<AsyncKey> running = new();
+        private bool busy;
+        public event EventHandler? CanExecuteChanged;
+        public bool CanExecute(object? parameter) => !busy && (key is not { } held || !running.Contains(held));
+        public async void Execute(object? parameter)
+        {
+            if (!CanExecute(parameter)) return;
+            busy = true;
+            if (key is { } held) running.Add(held);
+            CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+            try { await action(); }
+            finally
+            {
+                busy = false;
+                if (key is { } done) running.Remove(done);
+                CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+            }
+        }
     }
 }

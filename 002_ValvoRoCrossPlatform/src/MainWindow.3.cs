@@ -21,7 +21,7 @@ public sealed partial class MainWindow : Window
         var controls = new Grid { RowDefinitions = new("Auto,Auto,*,Auto"), RowSpacing = 12 };
         var tabs = Row();
         foreach (var kind in new[] { ("mod", "Modlar"), ("shader", "Shader’lar"), ("resourcepack", "Kaynak paketleri"), ("installed", "Yüklü içerikler") })
-            tabs.Children.Add(Button(kind.Item2, () => { contentKind = kind.Item1; contentPage = 0; contentQuery = ""; Show("discover"); }));
+            tabs.Children.Add(Button(kind.Item2, () => { contentKind = kind.Item1; contentPage = 0; contentQuery = ""; Discovery(); }));
         controls.Children.Add(tabs);
         var line = Row();
         var query = new TextBox { PlaceholderText = "İçerik ara…", Width = 320, Text = contentQuery };
@@ -100,6 +100,17 @@ public sealed partial class MainWindow : Window
             catch (Exception error) when (current == generation) { await Dispatcher.UIThread.InvokeAsync(() => Notice("İçerik kataloğu şu anda kullanılamıyor.\n" + error.Message)); } }
     }
 
+    /// <summary>
+    /// Marks an action button busy with its running text. The other action is locked meanwhile, so
+    /// install and remove never overlap on one card.
+    /// </summary>
+    private static Task Busy(Button button, string text, Button other)
+    {
+        button.IsEnabled = false; button.Content = text;
+        other.IsEnabled = false;
+        return Task.CompletedTask;
+    }
+
     private Border DiscoveryCard(JsonElement hit, string kind, int current)
     {
         var id = hit.GetProperty("project_id").GetString(); var slug = hit.GetProperty("slug").GetString();
@@ -175,6 +186,15 @@ public sealed partial class MainWindow : Window
     }
 
 
+    /// <summary>
+    /// The friends page's layout is the saved setting: setting it saves it.
+    /// </summary>
+    private string friendMode
+    {
+        get => settings.FriendLayout;
+        set { settings = settings with { FriendLayout = value }; settings.Save(); }
+    }
+    private bool friendResultsViewed;
     private void RenderFriends()
     {
         var area = new ScrollViewer();

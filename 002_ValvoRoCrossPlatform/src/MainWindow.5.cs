@@ -7,7 +7,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Styling;
-using MimeRen.Api;
 using MimeRen.Services;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
@@ -109,11 +108,11 @@ public sealed partial class MainWindow : Window
         {
             Setters =
             {
-                new Setter(Button.BackgroundProperty, Brush("#1C262B")),
-                new Setter(Button.ForegroundProperty, Brush("#D8E4E7")),
-                new Setter(Button.BorderThicknessProperty, new Thickness(0)),
-                new Setter(Button.FontSizeProperty, 13.0),
-                new Setter(Button.PaddingProperty, new Thickness(12, 9))
+                new Setter(Avalonia.Controls.Button.BackgroundProperty, Brush("#1C262B")),
+                new Setter(Avalonia.Controls.Button.ForegroundProperty, Brush("#D8E4E7")),
+                new Setter(Avalonia.Controls.Button.BorderThicknessProperty, new Thickness(0)),
+                new Setter(Avalonia.Controls.Button.FontSizeProperty, 13.0),
+                new Setter(Avalonia.Controls.Button.PaddingProperty, new Thickness(12, 9))
             }
         });
         target.Add(new Style(s => s.OfType<Button>().Class("expander-header").Class(":pointerover").Template().OfType<ContentPresenter>())
@@ -122,7 +121,7 @@ public sealed partial class MainWindow : Window
         });
         target.Add(new Style(s => s.OfType<Button>().Class("quiet"))
         {
-            Setters = { new Setter(Button.BackgroundProperty, Brushes.Transparent) }
+            Setters = { new Setter(Avalonia.Controls.Button.BackgroundProperty, Brushes.Transparent) }
         });
         // A disabled primary button keeps a green fill and light text, so it still reads as the
         // main action.
@@ -138,9 +137,9 @@ public sealed partial class MainWindow : Window
         {
             Setters =
             {
-                new Setter(Button.BackgroundProperty, Brushes.Transparent),
-                new Setter(Button.HorizontalContentAlignmentProperty, HorizontalAlignment.Left),
-                new Setter(Button.ForegroundProperty, Brush("#B7BEC8"))
+                new Setter(Avalonia.Controls.Button.BackgroundProperty, Brushes.Transparent),
+                new Setter(Avalonia.Controls.Button.HorizontalContentAlignmentProperty, HorizontalAlignment.Left),
+                new Setter(Avalonia.Controls.Button.ForegroundProperty, Brush("#B7BEC8"))
             }
         });
         // This comes after "nav", so a button with both classes gets this fill and green text
@@ -149,8 +148,8 @@ public sealed partial class MainWindow : Window
         {
             Setters =
             {
-                new Setter(Button.BackgroundProperty, Brush("#263831")),
-                new Setter(Button.ForegroundProperty, Brush("#79D3AA"))
+                new Setter(Avalonia.Controls.Button.BackgroundProperty, Brush("#263831")),
+                new Setter(Avalonia.Controls.Button.ForegroundProperty, Brush("#79D3AA"))
             }
         });
         // This comes after "active", so "primary" wins when a button has both classes.
@@ -158,8 +157,8 @@ public sealed partial class MainWindow : Window
         {
             Setters =
             {
-                new Setter(Button.BackgroundProperty, Brush("#59C697")),
-                new Setter(Button.ForegroundProperty, Brush("#081E14"))
+                new Setter(Avalonia.Controls.Button.BackgroundProperty, Brush("#59C697")),
+                new Setter(Avalonia.Controls.Button.ForegroundProperty, Brush("#081E14"))
             }
         });
         // This applies to every button on hover, including quiet and nav ones, because it names no
@@ -190,4 +189,28 @@ public sealed partial class MainWindow : Window
     private static TextBlock Text(string value, int size = 13, string color = "#98AFB7") => new() { Text = value, FontSize = size, Foreground = Brush(color), TextWrapping = TextWrapping.Wrap };
     private static StackPanel Row() => new() { Orientation = Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Center };
     private static StackPanel Stack() => new() { Spacing = 14 };
+    /// <summary>
+    /// The one text box helper. A theme, when given, is a style class the box carries.
+    /// </summary>
+    private static TextBox Input(string placeholder, string? theme = null)
+    {
+        var box = new TextBox { PlaceholderText = placeholder };
+        if (theme is not null) box.Classes.Add(theme);
+        return box;
+    }
+    /// <summary>
+    /// A small caption above a group of controls.
+    /// </summary>
+    private static TextBlock Hint(string text) => Text(text, 11, "#98AFB7");
+    /// <summary>
+    /// A labelled settings row; the controls sit side by side under the label.
+    /// </summary>
+    private static StackPanel Field(string label, params Control[] controls)
+    {
+        var field = Stack(); field.Spacing = 6;
+        field.Children.Add(Hint(label));
+        var row = Row(); foreach (var control in controls) row.Children.Add(control);
+        field.Children.Add(row);
+        return field;
+    }
 }

@@ -72,7 +72,7 @@ public sealed partial class MainWindow : Window
         }
         Status(value);
     }
-    async Task Safe(Func<Task> action)
+    async Task Safe(Func<Task> action, string? failure = null, bool remember = true)
     {
         // Safe never rethrows. HTTP failures get a generic connection message, and other errors
         // show their own Message.
@@ -82,9 +82,16 @@ public sealed partial class MainWindow : Window
             // A cancellation caused by the window's lifetime ending stays silent. Any other
             // cancellation is reported as a timeout.
             if (!lifetime.IsCancellationRequested)
-                Notice("İşlem zaman aşımına uğradı. Tekrar dene.");
+                Tell("İşlem zaman aşımına uğradı. Tekrar dene.");
         }
-        catch (Exception error) { Notice(error is System.Net.Http.HttpRequestException ? "Bağlantı kurulamadı. Tekrar dene." : error.Message); }
+        catch (Exception error) { Tell(error is System.Net.Http.HttpRequestException ? "Bağlantı kurulamadı. Tekrar dene." : error.Message); }
+        // A failure text leads the message. A notice not to be remembered reaches only the status
+        // line, so it does not stay on the page.
+        void Tell(string text)
+        {
+            if (failure is not null) text = failure + " " + text;
+            if (remember) Notice(text); else Status(text);
+        }
     }
     /// <summary>
     /// Only https links are opened; other schemes return silently. A relative or malformed string

@@ -32,7 +32,7 @@ public sealed partial class MainWindow : Window
     p.Children.Add(title); TextBlock sub = Text("Arkadaşların, modların ve bir sonraki maceran.", 13, "#ACB8BA"); sub.Margin = new(0, 0, 0, MacDesign ? 18 : 24); p.Children.Add(sub);
     // The label reflects game.Running only when the page is built; homePlay keeps the button so it
     // can be changed later.
-    Button play = Button(game.Running ? "OYUN AÇIK" : "▷  OYNA", Play); homePlay = play; play.Classes.Add("primary"); play.Width = MacDesign ? 192 : 250; play.Height = MacDesign ? 44 : 60;
+    Button play = Button(game.Running ? "OYUN AÇIK" : "▷  OYNA", Launch); homePlay = play; play.Classes.Add("primary"); play.Width = MacDesign ? 192 : 250; play.Height = MacDesign ? 44 : 60;
         play.FontSize = MacDesign ? 14 : 17; play.FontWeight = FontWeight.Bold;
         if (GlassDesign) { play.CornerRadius = new(22); play.BorderThickness = new(1); play.BorderBrush = Brush("#50FFFFFF"); }
         play.HorizontalContentAlignment = HorizontalAlignment.Center; play.HorizontalAlignment = HorizontalAlignment.Left;
@@ -118,6 +118,31 @@ public sealed partial class MainWindow : Window
         // Preview fills six sample cards with alternating titles instead of loading news.
         if (Program.Preview) for (int i = 0; i < 6; i++) AddNews(i % 2 == 0 ? "ValvoRo Client yayında!" : "ValvoRo Lobi Güncellemesi", "Oyunun, arkadaşların ve bir sonraki maceran. Bu temsili uzun metin, gerçek haberlerde olduğu gibi üç satırla sınırlanır; haber kartlarının boyutları eşit kalır.", null, null, i);
         else Safe(LoadNews);
+
+        // The news cards and their loader are .12's, drawn into this page's grid.
+        void AddNews(string title, string summary, Avalonia.Media.Imaging.Bitmap? cover, string? url, int i) => AddHomeNews(newsGrid, title, summary, cover, url, i);
+        Task LoadNews() => LoadHomeNews(newsGrid);
+        // Fills the friends card: online and in-client friends first, the sample friends in
+        // preview. Chat changes redraw it through refreshChat while Home is on screen.
+        void RenderFriends()
+        {
+            var source = chat?.Friends?.Friends ?? (Program.Preview ? PreviewFriends : []);
+            var ordered = chat?.OrderFriends(source, f => f.Name, f => f.Online, f => f.InClient) ?? source.OrderByDescending(f => f.Online || f.InClient);
+            friends.Children.Clear();
+            count.Text = $"{source.Count(f => f.Online || f.InClient)} çevrim içi";
+            foreach (var f in ordered)
+            {
+                var row = new Grid { ColumnDefinitions = new("Auto,*"), ColumnSpacing = 10, Margin = new(0, 5) };
+                var head = Head(f.SkinTexture); head.Width = head.Height = 30; row.Children.Add(head);
+                var person = Stack(); person.Spacing = 2;
+                person.Children.Add(Text(f.Name, 12, "#E0E8E8"));
+                person.Children.Add(Text(f.Online ? $"Oyunda · {f.Server}" : f.InClient ? "Client" : LastSeen(f.LastSeen), 10, f.Online || f.InClient ? "#73D9AE" : "#91A5AC"));
+                Grid.SetColumn(person, 1); row.Children.Add(person);
+                friends.Children.Add(row);
+            }
+            if (source.Length == 0) friends.Children.Add(Text(chat?.Friends is null ? chat?.Status ?? "Arkadaşlar yükleniyor…" : "Henüz arkadaş yok.", 11, "#98AFB7"));
+        }
+        Task ChatAsync() { RenderFriends(); return Task.CompletedTask; }
     }
 
     void Updates() {
@@ -146,5 +171,9 @@ public sealed partial class MainWindow : Window
 			return;
 		}
         Safe(LoadUpdates);
+
+        // The release cards are .12's: preview draws one, LoadChangelog the server's.
+        void release(string version, string title, string content, int index) => list.Children.Add(ReleaseCard(version, title, content, index));
+        Task LoadUpdates() => LoadChangelog(list, count, latest);
     }
 }

@@ -268,10 +268,12 @@ public sealed partial class MainWindow : Window
                 case "Dosyalar ve onarım": group("Dosyalar ve onarım", Text("Yerine bakılıyor", 12, "#9EB0A7")); break;
             }
         }
+        // The section buttons show the fuller SettingsPage, which saves what it shows.
+        var page = new SettingsPage { owner = this, memory = memory, width = width, height = height, full = full, motion = motion, activeSection = activeSection, content = content, buttons = sectionButtons, scroll = scroll };
         foreach (var label in new[] { "Oyun açılışı", "Performans ve görüntü", "Dosyalar ve onarım" })
         {
             // Each foreach iteration has its own label, so every button opens its own section.
-            var button = Button(label, () => showSection(label));
+            var button = Button(label, new SectionButton { label = label, page = page }.Show);
             button.HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Left;
             button.Height = 42;
             button.Classes.Add("quiet");
@@ -281,7 +283,7 @@ public sealed partial class MainWindow : Window
         Page("Ayarlar", "settings", root);
         // Runs after all section buttons are registered, so the active class is applied to the
         // right button.
-        showSection(activeSection);
+        page.ShowSection(activeSection);
     }
 
     void HandleCloseRequested(object? sender, WindowClosingEventArgs e)
@@ -297,7 +299,7 @@ public sealed partial class MainWindow : Window
     /// The lifetime is cancelled first, so pending profile and update awaits stop before chat and
     /// transport are torn down.
     /// </summary>
-    async void Closed(object? s, EventArgs e) { lifetime.Cancel(); if (chat is not null) await chat.DisposeAsync(); GameTransport.Stop(); }
+    async void WindowClosed(object? s, EventArgs e) { lifetime.Cancel(); if (chat is not null) await chat.DisposeAsync(); GameTransport.Stop(); }
     void Loaded(object? s, EventArgs e)
     {
         if (GlassDesign) nativeGlass = MacGlass.Attach(this);

@@ -47,7 +47,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private sealed class AccountMenu
+    private sealed class AccountMenuRows
     {
         public MainWindow owner;
         public System.Collections.Generic.List<Avalonia.Controls.Control> rows;
@@ -81,7 +81,7 @@ public sealed partial class MainWindow : Window
     private sealed class MenuRowHandler
     {
         public System.Action action;
-        public MainWindow.AccountMenu menu;
+        public MainWindow.AccountMenuRows menu;
         internal void OnClick(object a, Avalonia.Interactivity.RoutedEventArgs b)
         {
             // A failing action is reported as a notice instead of propagating out of the click
@@ -409,7 +409,7 @@ public sealed partial class MainWindow : Window
                 f = new long?(System.Linq.Enumerable.Min(loaded, (MimeRen.Services.ChatClient.Message m) => m.Id));
             }
 
-            return lw(f);
+            return LoadHistory(f);
         }
 
         internal void UpdateSendEnabled()
@@ -435,7 +435,7 @@ public sealed partial class MainWindow : Window
 
         internal async void OnSendClick(object a, Avalonia.Interactivity.RoutedEventArgs b)
         {
-            await lt();
+            await SendMessage();
         }
 
         internal void OnKeyDown(object a, Avalonia.Input.KeyEventArgs e)
@@ -473,7 +473,7 @@ public sealed partial class MainWindow : Window
 
             try
             {
-                await lw();
+                await LoadHistory();
             }
             catch (System.Exception c)
             {

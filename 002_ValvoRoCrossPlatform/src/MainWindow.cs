@@ -99,7 +99,7 @@ public sealed partial class MainWindow : Window
             Child = new Grid { ColumnDefinitions = new ColumnDefinitions("40,10,*,Auto"), VerticalAlignment = VerticalAlignment.Center, Children =
             {
                 close,
-                new Border { Width = MacDesign ? 26 : 30, Height = MacDesign ? 26 : 30, CornerRadius = new CornerRadius(999), Background = Brush("#31353B"), ClipToBounds = true, Child = new Rectangle { Width = MacDesign ? 26 : 30, Height = MacDesign ? 26 : 30, Fill = new ImageBrush(ModAssets.Image(playerPage)) { Stretch = Stretch.UniformToFill, AlignmentX = AlignmentX.Left, AlignmentY = AlignmentY.Top, BitmapInterpolationMode = BitmapInterpolationMode.None }, ClipToBounds = true } },
+                new Border { Width = MacDesign ? 26 : 30, Height = MacDesign ? 26 : 30, CornerRadius = new CornerRadius(999), Background = Brush("#31353B"), ClipToBounds = true, Child = new Rectangle { Width = MacDesign ? 26 : 30, Height = MacDesign ? 26 : 30, Fill = new ImageBrush(ModAssets.Image(playerPage)) { Stretch = Stretch.UniformToFill, AlignmentX = AlignmentX.Left, AlignmentY = AlignmentY.Top}, ClipToBounds = true } },
                 peerInfo,
                 secured
             } }

@@ -113,7 +113,7 @@ public static class Program
             }
             Navigate("Friends");
             window.CaptureRenderedFrame()?.Save(Path.Combine(AppContext.BaseDirectory, "preview-friends.png"));
-            Navigate("OpenChat", "Luna");
+            Navigate("Chat", "Luna");
             window.CaptureRenderedFrame()?.Save(Path.Combine(AppContext.BaseDirectory, "preview-chat.png"));
             Navigate("Home");
             Navigate("Settings");
