@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("CmlLib.Core")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+d05f4b02abff1288d6c486cf7e32d15d664ad582")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+594059d4ea35d50babaef6afb5dae1e741de4871")]
 [assembly: System.Reflection.AssemblyProductAttribute("CmlLib.Core")]
 [assembly: System.Reflection.AssemblyTitleAttribute("CmlLib.Core")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
