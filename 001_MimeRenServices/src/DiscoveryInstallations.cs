@@ -121,6 +121,41 @@ public sealed class DiscoveryInstallations
         finally { scanGate.Release(); }
     }
 
+    private readonly ContentClient client = new(SignedUpdates.CreateClient());
+    public ContentClient Client() => client;
+
+    /// <summary>
+    /// The Modrinth versions (one /v2/versions call) of the kind's installed content: index entries whose files
+    /// remain and files matched by hash.
+    /// </summary>
+    public async Task<JsonElement> LoadAsync(string kind)
+    {
+        await FindExistingAsync(client.Http, "", kind);
+        var ids = ReadIndex().Where(x => x.Kind == kind && File.Exists(SafePath(kind, x.FileName))).Concat(discovered.GetValueOrDefault(kind) ?? []).Select(x => x.VersionId).Where(x => x.Length > 0).Distinct().ToArray();
+        if (ids.Length == 0) return JsonSerializer.SerializeToElement(ids);
+        var (response, data) = await client.GetResult("https://api.modrinth.com/v2/versions?ids=" + Uri.EscapeDataString(JsonSerializer.Serialize(ids)), CancellationToken.None);
+        response.EnsureSuccessStatusCode();
+        using var document = JsonDocument.Parse(data);
+        return document.RootElement.Clone();
+    }
+
+    /// <summary>GETs for the discovery page. Bodies are read to one byte past 4 MB; project icons pass only as PNG, JPEG, WebP or GIF within it.</summary>
+    public sealed class ContentClient(HttpClient http)
+    {
+        private const int Limit = 4_000_000;
+        public HttpClient Http => http;
+        public async Task<(HttpResponseMessage, byte[])> GetResult(string url, CancellationToken token)
+        {
+            var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token);
+            using var memory = new MemoryStream();
+            await using (var stream = await response.Content.ReadAsStreamAsync(token))
+            { var buffer = new byte[81920]; int read; while (memory.Length <= Limit && (read = await stream.ReadAsync(buffer, token)) > 0) memory.Write(buffer, 0, read); }
+            return (response, memory.ToArray());
+        }
+        public byte[]? ValidateImage(HttpResponseMessage response, byte[] data) =>
+            response.IsSuccessStatusCode && response.Content.Headers.ContentType?.MediaType is "image/png" or "image/jpeg" or "image/webp" or "image/gif" && data.Length is > 0 and <= Limit ? data : null;
+    }
+
     public void Record(InstalledContent entry)
     {
         SafePath(entry.Kind, entry.FileName);

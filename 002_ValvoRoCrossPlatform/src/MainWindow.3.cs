@@ -88,7 +88,7 @@ public sealed partial class MainWindow : Window
         {
             contentQuery = query.Text ?? "";
             var request = new ContentSearchRequest(contentKind, contentQuery,
-                new[] { "En çok indirilen", "En yeni", "Son güncellenen" }[Math.Max(0, sort.SelectedIndex)].Replace("En çok indirilen", "downloads").Replace("En yeni", "published").Replace("Son güncellenen", "updated"),
+                new[] { "En çok indirilen", "En yeni", "Son güncellenen" }[Math.Max(0, sort.SelectedIndex)].Replace("En çok indirilen", "downloads").Replace("En yeni", "newest").Replace("Son güncellenen", "updated"),
                 contentPage, ["1.21.3", "1.21.4", "1.21.5", "26.2"]);
             try { var results = await catalog.SearchAsync(request, lifetime.Token);
                 await Dispatcher.UIThread.InvokeAsync(() => { if (current != generation) return; root.Children.Clear();
