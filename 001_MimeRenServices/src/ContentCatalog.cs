@@ -14,7 +14,8 @@ public sealed record ContentSearchRequest(string Kind, string Query, string Sort
 /// </summary>
 public sealed class ContentCatalog(HttpClient? http)
 {
-    const string Api = "https://api.modrinth.com/v2/", Game = "26.2", IrisProject = "YL57xq9U";
+    // Modrinth takes a project's slug wherever it takes its id; Iris is asked for by its slug.
+    const string Api = "https://api.modrinth.com/v2/", Game = "26.2", IrisProject = "iris";
     // The discovery page takes a full page of 20 hits to mean more may follow.
     const int PageSize = 20;
     readonly HttpClient http = http ?? SignedUpdates.CreateClient();
