@@ -130,6 +130,7 @@ public sealed class DiscoveryInstallations
     /// </summary>
     public async Task<JsonElement> LoadAsync(string kind)
     {
+        // Run for its side effect: the kind's hash lookups land in the cache read below.
         await FindExistingAsync(client.Http, "", kind);
         var ids = ReadIndex().Where(x => x.Kind == kind && File.Exists(SafePath(kind, x.FileName))).Concat(discovered.GetValueOrDefault(kind) ?? []).Select(x => x.VersionId).Where(x => x.Length > 0).Distinct().ToArray();
         if (ids.Length == 0) return JsonSerializer.SerializeToElement(ids);
