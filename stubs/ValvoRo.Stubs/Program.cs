@@ -14,6 +14,7 @@ Action<WebApplication, StubState>[] areas =
     NewsPortal.Map,
     SkinTextures.Map,
     MacReleaseApi.Map,
+    ModrinthApi.Map,
 ];
 
 var port = 8877;
