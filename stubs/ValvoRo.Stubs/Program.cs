@@ -13,6 +13,8 @@ Action<WebApplication, StubState>[] areas =
     ReleaseNotes.Map,
     NewsPortal.Map,
     SkinTextures.Map,
+    MacReleaseApi.Map,
+    ModrinthApi.Map,
 ];
 
 var port = 8877;
