@@ -13,8 +13,12 @@ Action<WebApplication, StubState>[] areas =
     ReleaseNotes.Map,
     NewsPortal.Map,
     SkinTextures.Map,
+    GameFiles.Map,
+    JavaRuntime.Map,
+    GameServer.Map,
 ];
 
+if (args is ["setup-runtime", var runtimeRoot, ..]) return JavaRuntime.Setup(runtimeRoot, args.ElementAtOrDefault(2));
 var port = 8877;
 string? data = null;
 for (var i = 0; i + 1 < args.Length; i += 2)
