@@ -9,6 +9,7 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -64,7 +65,7 @@ public static class GameServer
 
     static async Task Serve(TcpClient client, X509Certificate2 certificate, StubState state)
     {
-        using var _ = client;
+        using var connection = client;
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
         var token = timeout.Token;
         string? challenge = null;
@@ -131,7 +132,8 @@ public static class GameServer
         using var packet = new MemoryStream(data);
         if (await VarInt(packet, token) != 0) throw new InvalidDataException("El sıkışma paketi değil.");
         var protocol = await VarInt(packet, token);
-        packet.Position += await VarInt(packet, token) + 2;
+        var host = await VarInt(packet, token);
+        packet.Position += host + 2;
         return (protocol, await VarInt(packet, token));
     }
 

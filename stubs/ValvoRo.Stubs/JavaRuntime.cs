@@ -73,7 +73,7 @@ public static class JavaRuntime
             else if (File.Exists(entry.FullName))
             {
                 File.Copy(entry.FullName, to);
-                File.SetUnixFileMode(to, File.GetUnixFileMode(entry.FullName));
+                if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(to, File.GetUnixFileMode(entry.FullName));
             }
         }
     }
