@@ -16,7 +16,6 @@ public sealed class GameLauncher
 
     public async Task Launch(SocialSession session, int ramMb, Action<string> status, CancellationToken token)
     {
-        if (running) throw new InvalidOperationException("Oyun zaten açık.");
         var java = await ManagedJava.Ensure(status, token);
         status("Mod uyumluluğu kontrol ediliyor…");
         using (var http = SignedUpdates.CreateClient()) await ModCompatibility.RepairAsync(ClientConfiguration.GameDirectory, http, status, token);
