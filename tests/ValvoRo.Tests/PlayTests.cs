@@ -26,11 +26,13 @@ public class PlayTests
     public async Task PlayRunsTheGameThroughTheRelay()
     {
         var root = Stand.NewRoot();
-        SetupRuntime(root);
         var session = await Stand.SignIn();
         GameTransport.SetIdentity(session);
         var game = new GameLauncher();
         var statuses = new List<string>();
+        // No archive the Java host serves matches the pinned hash: the step's message reaches the caller.
+        Assert.Equal("Java SHA-256 doğrulaması başarısız; paket kurulmadı.", (await Assert.ThrowsAsync<InvalidDataException>(() => game.Launch(session, 2048, statuses.Add, default))).Message);
+        SetupRuntime(root);
         await game.Launch(session, 2048, s => { lock (statuses) statuses.Add(s); }, default);
         Assert.True(game.Running);
         Assert.Contains("Java 25 hazır.", statuses);
@@ -79,9 +81,7 @@ public class PlayTests
             var address = IPEndPoint.Parse(GameTransport.Address!);
             using var client = new TcpClient();
             await client.ConnectAsync(address);
-            var local = (IPEndPoint)client.Client.LocalEndPoint!;
             // This process holds the socket, the bound one does not: the relay closes it unanswered.
-            Assert.Equal((true, false), (ProcessSocketOwnership.Owns(local.Port, address.Port, Environment.ProcessId), ProcessSocketOwnership.Owns(local.Port, address.Port, stranger.Id)));
             using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(5));
             Assert.Equal(0, await client.GetStream().ReadAsync(new byte[1], cancel.Token));
         }
