@@ -69,7 +69,8 @@ public sealed class ChatClient(SocialSession session) : IAsyncDisposable
             Status = status; state = null;
         }
         finally { polling.Release(); }
-        if (changed) Changed?.Invoke();
+        // A disposed client's last failed call is no news for the window that let it go.
+        if (changed && !stop.IsCancellationRequested) Changed?.Invoke();
     }
 
     /// <summary>The newest page of 50 messages with the peer, or the 50 before the given id, oldest first.</summary>

@@ -13,6 +13,7 @@ Action<WebApplication, StubState>[] areas =
     ReleaseNotes.Map,
     NewsPortal.Map,
     SkinTextures.Map,
+    ChatApi.Map,
 ];
 
 var port = 8877;
