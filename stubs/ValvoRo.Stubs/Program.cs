@@ -14,6 +14,7 @@ Action<WebApplication, StubState>[] areas =
     NewsPortal.Map,
     SkinTextures.Map,
     ChatApi.Map,
+    MacReleaseApi.Map,
 ];
 
 var port = 8877;
