@@ -36,6 +36,7 @@ public class PlayTests
         await game.Launch(session, 2048, s => { lock (statuses) statuses.Add(s); }, default);
         Assert.True(game.Running);
         Assert.Contains("Java 25 hazır.", statuses);
+        Assert.Contains("Voice Chat ilk oyun açılışı için otomatik indiriliyor.", statuses);
         Assert.Matches("^[a-f0-9]{64}$", File.ReadAllText(ClientConfiguration.DeviceKeyFile));
         for (var i = 0; i < 300 && game.Running; i++) await Task.Delay(100);
         Assert.False(game.Running);
