@@ -93,6 +93,10 @@ public static class GameServer
             Console.Error.WriteLine("Oyun sunucusu: " + line);
             await tls.WriteAsync(Encoding.UTF8.GetBytes(line + "\n"), token);
             await tls.FlushAsync(token);
+            if (!accepted) return;
+            // The player counts as on this server for friends until the game closes the connection.
+            ChatApi.Playing(account, "ValvoRo SMP");
+            try { await tls.ReadAsync(new byte[1], CancellationToken.None); } finally { ChatApi.Playing(account, null); }
         }
         catch (Exception e) when (e is IOException or AuthenticationException or InvalidDataException or JsonException or KeyNotFoundException or InvalidOperationException or OperationCanceledException)
         {
