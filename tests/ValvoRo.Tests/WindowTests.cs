@@ -43,24 +43,23 @@ public class WindowTests
         for (var i = 0; i < 200 && !done(); i++) { await Task.Delay(50); Dispatcher.UIThread.RunJobs(); }
         Assert.True(done());
     }
+    static async Task<string?> SignIn(MainWindow window, string user, string password)
+    {
+        Named<TextBox>(window, "LoginUsername").Text = user;
+        Named<TextBox>(window, "LoginPassword").Text = password;
+        await Call(window, "SignIn");
+        return ((TextBlock)typeof(MainWindow).GetField("feedback", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!).Text;
+    }
 
     [Fact]
     public Task StartsOnSignInThenSignsInAndOut() => Run(async () =>
     {
         var window = Open(false);
         Assert.True(Named<Grid>(window, "LoginLayout").IsVisible);
-        var feedback = (TextBlock)typeof(MainWindow).GetField("feedback", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
-        async Task<string?> SignIn(string user, string password)
-        {
-            Named<TextBox>(window, "LoginUsername").Text = user;
-            Named<TextBox>(window, "LoginPassword").Text = password;
-            await Call(window, "SignIn");
-            return feedback.Text;
-        }
-        Assert.Equal("Kullanıcı adını kontrol et.", await SignIn("Steve!", "steve-pass"));
-        Assert.Equal("Parolanı gir.", await SignIn("Steve", " "));
-        Assert.Equal("Kullanıcı adı veya parola hatalı.", await SignIn("Steve", "nope"));
-        Assert.Equal("Oyuna hazırsın.", await SignIn(" steve ", "steve-pass"));
+        Assert.Equal("Kullanıcı adını kontrol et.", await SignIn(window, "Steve!", "steve-pass"));
+        Assert.Equal("Parolanı gir.", await SignIn(window, "Steve", " "));
+        Assert.Equal("Kullanıcı adı veya parola hatalı.", await SignIn(window, "Steve", "nope"));
+        Assert.Equal("Oyuna hazırsın.", await SignIn(window, " steve ", "steve-pass"));
         // Home: the account's name in the header and the portal's news cards.
         Assert.True(Shows(window, "Steve"));
         await Until(() => Named<ScrollViewer>(window, "HomeNews").Content is Grid { Children.Count: > 0 } news && news.Children[0] is Button);
@@ -69,6 +68,46 @@ public class WindowTests
         await Until(() => All<Grid>(window).Any(g => g.Name == "LoginLayout"));
         Assert.Null(DeviceEnrollment.ValvoRoAccessToken);
         Assert.Null(DeviceEnrollment.ValvoRoRefreshToken);
+        window.Close();
+    });
+
+    [Fact]
+    public Task ChatOpensFromTheFriendsListSendsAndReceives() => Run(async () =>
+    {
+        var window = Open(false);
+        Assert.Equal("Oyuna hazırsın.", await SignIn(window, "Alex", "alex-pass"));
+        await using var luna = new ChatClient(await Stand.SignIn("Luna", "luna-pass"));
+        Assert.Equal("done", (await luna.FriendAction("send", "Alex", default)).GetProperty("status").GetString());
+        try
+        {
+            // The request shows under its filter and is accepted from the list.
+            await Call(window, "Friends");
+            await Until(() => All<Button>(window).Any(b => b.Content as string == "İstekler"));
+            Click(Labelled(window, "İstekler"));
+            await Until(() => All<Button>(window).Any(b => b.Content as string == "Kabul et"));
+            Click(Labelled(window, "Kabul et"));
+            Click(Labelled(window, "Tümü"));
+            await Until(() => All<Button>(window).Any(b => b.Content as string == "Sohbeti aç →"));
+            Click(Labelled(window, "Sohbeti aç →"));
+            await Until(() => All<TextBox>(window).Any(t => t.Name == "ChatDraft"));
+
+            var draft = Named<TextBox>(window, "ChatDraft");
+            Assert.False(Named<Button>(window, "ChatSend").IsEnabled);
+            draft.Text = "Merhaba Luna";
+            Click(Named<Button>(window, "ChatSend"));
+            await Until(() => Shows(window, "Merhaba Luna") && draft.Text == "");
+            Assert.Contains((await luna.History("Alex")), m => m is { Sender: "Alex", Text: "Merhaba Luna" });
+            // The other side's answer arrives through the chat connection's changes.
+            await luna.Send("Alex", "Selam Alex");
+            await Until(() => Shows(window, "Selam Alex"));
+
+            // A draft left unsent is there again when the chat is opened again.
+            draft.Text = "yarın?";
+            Click(Named<Button>(window, "ChatBack"));
+            await Call(window, "Chat", "Luna");
+            Assert.Equal("yarın?", Named<TextBox>(window, "ChatDraft").Text);
+        }
+        finally { await luna.FriendAction("remove", "Alex", default); }
         window.Close();
     });
 
