@@ -59,9 +59,9 @@ public class WindowTests
         Assert.Equal("Kullanıcı adını kontrol et.", await SignIn(window, "Steve!", "steve-pass"));
         Assert.Equal("Parolanı gir.", await SignIn(window, "Steve", " "));
         Assert.Equal("Kullanıcı adı veya parola hatalı.", await SignIn(window, "Steve", "nope"));
-        Assert.Equal("Oyuna hazırsın.", await SignIn(window, " steve ", "steve-pass"));
+        await SignIn(window, " steve ", "steve-pass");
         // Home: the account's name in the header and the portal's news cards.
-        Assert.True(Shows(window, "Steve"));
+        await Until(() => Shows(window, "Steve") && All<ScrollViewer>(window).Any(s => s.Name == "HomeNews"));
         await Until(() => Named<ScrollViewer>(window, "HomeNews").Content is Grid { Children.Count: > 0 } news && news.Children[0] is Button);
 
         Click(Named<Button>(window, "SidebarLogout"));
@@ -75,7 +75,8 @@ public class WindowTests
     public Task ChatOpensFromTheFriendsListSendsAndReceives() => Run(async () =>
     {
         var window = Open(false);
-        Assert.Equal("Oyuna hazırsın.", await SignIn(window, "Alex", "alex-pass"));
+        await SignIn(window, "Alex", "alex-pass");
+        await Until(() => Shows(window, "Alex"));
         await using var luna = new ChatClient(await Stand.SignIn("Luna", "luna-pass"));
         Assert.Equal("done", (await luna.FriendAction("send", "Alex", default)).GetProperty("status").GetString());
         try
