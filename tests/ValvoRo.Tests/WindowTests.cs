@@ -113,6 +113,23 @@ public class WindowTests
     });
 
     [Fact]
+    public Task DiscoverySearchesInstallsAndRemoves() => Run(async () =>
+    {
+        var window = Open(false);
+        await Call(window, "Discovery");
+        All<TextBox>(window).Single(t => t.PlaceholderText == "İçerik ara…").Text = "flashback";
+        Click(Labelled(window, "Ara"));
+        await Until(() => Shows(window, "Flashback") && All<Button>(window).Any(b => b.Content as string == "Kur" && b.IsEnabled));
+        Click(Labelled(window, "Kur"));
+        var mods = Path.Combine(ClientConfiguration.GameDirectory, "mods");
+        await Until(() => Shows(window, "Kurulum tamamlandı."));
+        Assert.Single(Directory.GetFiles(mods, "*.jar"));
+        Click(All<Button>(window).Single(b => b.Content as string == "Kaldır" && b.IsVisible));
+        await Until(() => Directory.GetFiles(mods, "*.jar").Length == 0);
+        window.Close();
+    });
+
+    [Fact]
     public Task UpdatesPageListsTheServersNotesNewestFirst() => Run(async () =>
     {
         var window = Open(false);
