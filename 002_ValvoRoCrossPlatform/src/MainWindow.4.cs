@@ -29,8 +29,9 @@ public sealed partial class MainWindow : Window
 {
     private void FriendSettings()
     {
-        // Only one panel may exist at a time, and the page body stays disabled while it is shown.
-        if (friendSettingsOpen) return;
+        // Only one panel may exist at a time, and the page body stays disabled while it is shown;
+        // called again (×, Escape, the backdrop) it closes the panel.
+        if (friendSettingsOpen) { CloseFriendSettings(true); return; }
         friendSettingsOpen = true;
         body.IsEnabled = false;
 

@@ -13,7 +13,7 @@ namespace ValvoRo.Tests;
 public class PlayTests
 {
     /// <summary>The stand-in's runtime setup (the command the README gives), run on the test's root.</summary>
-    static void SetupRuntime(string root)
+    internal static void SetupRuntime(string root)
     {
         var build = AppContext.BaseDirectory.TrimEnd('/').Split('/');
         var stubs = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/ValvoRo.Stubs/bin", build[^2], build[^1], "ValvoRo.Stubs.dll"));

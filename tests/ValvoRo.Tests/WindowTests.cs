@@ -1,9 +1,12 @@
 using System.Reflection;
+using System.Text.Json.Nodes;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Documents;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
+using Avalonia.Media;
 using Avalonia.Skia;
 using Avalonia.Threading;
 using MimeRen.Services;
@@ -38,9 +41,9 @@ public class WindowTests
     static Button Labelled(Window window, string label) => All<Button>(window).First(b => b.Content as string == label);
     static void Click(Button button) { button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); Dispatcher.UIThread.RunJobs(); }
     static bool Shows(Window window, string text) => All<TextBlock>(window).Any(t => t.Text == text);
-    static async Task Until(Func<bool> done)
+    static async Task Until(Func<bool> done, int seconds = 10)
     {
-        for (var i = 0; i < 200 && !done(); i++) { await Task.Delay(50); Dispatcher.UIThread.RunJobs(); }
+        for (var i = 0; i < seconds * 20 && !done(); i++) { await Task.Delay(50); Dispatcher.UIThread.RunJobs(); }
         Assert.True(done());
     }
     static async Task<string?> SignIn(MainWindow window, string user, string password)
@@ -48,8 +51,9 @@ public class WindowTests
         Named<TextBox>(window, "LoginUsername").Text = user;
         Named<TextBox>(window, "LoginPassword").Text = password;
         await Call(window, "SignIn");
-        return ((TextBlock)typeof(MainWindow).GetField("feedback", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!).Text;
+        return Field<TextBlock>(window, "feedback").Text;
     }
+    static T Field<T>(MainWindow window, string name) => (T)typeof(MainWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(window)!;
 
     [Fact]
     public Task StartsOnSignInThenSignsInAndOut() => Run(async () =>
@@ -77,8 +81,8 @@ public class WindowTests
         var window = Open(false);
         await SignIn(window, "Alex", "alex-pass");
         await Until(() => Shows(window, "Alex"));
-        await using var luna = new ChatClient(await Stand.SignIn("Luna", "luna-pass"));
-        Assert.Equal("done", (await luna.FriendAction("send", "Alex", default)).GetProperty("status").GetString());
+        await using var steve = new ChatClient(await Stand.SignIn());
+        Assert.Equal("done", (await steve.FriendAction("send", "Alex", default)).GetProperty("status").GetString());
         try
         {
             // The request shows under its filter and is accepted from the list.
@@ -94,21 +98,21 @@ public class WindowTests
 
             var draft = Named<TextBox>(window, "ChatDraft");
             Assert.False(Named<Button>(window, "ChatSend").IsEnabled);
-            draft.Text = "Merhaba Luna";
+            draft.Text = "Merhaba Steve";
             Click(Named<Button>(window, "ChatSend"));
-            await Until(() => Shows(window, "Merhaba Luna") && draft.Text == "");
-            Assert.Contains((await luna.History("Alex")), m => m is { Sender: "Alex", Text: "Merhaba Luna" });
+            await Until(() => Shows(window, "Merhaba Steve") && draft.Text == "");
+            Assert.Contains((await steve.History("Alex")), m => m is { Sender: "Alex", Text: "Merhaba Steve" });
             // The other side's answer arrives through the chat connection's changes.
-            await luna.Send("Alex", "Selam Alex");
+            await steve.Send("Alex", "Selam Alex");
             await Until(() => Shows(window, "Selam Alex"));
 
             // A draft left unsent is there again when the chat is opened again.
             draft.Text = "yarın?";
             Click(Named<Button>(window, "ChatBack"));
-            await Call(window, "Chat", "Luna");
+            await Call(window, "Chat", "Steve");
             Assert.Equal("yarın?", Named<TextBox>(window, "ChatDraft").Text);
         }
-        finally { await luna.FriendAction("remove", "Alex", default); }
+        finally { await steve.FriendAction("remove", "Alex", default); }
         window.Close();
     });
 
@@ -185,5 +189,144 @@ public class WindowTests
         var saved = LauncherSettings.Load();
         Assert.Equal((6144, true, true), (saved.MemoryMb, saved.Fullscreen, saved.HideOnLaunch));
         window.Close();
+    });
+
+    [Fact]
+    public Task ProfileShowsTheRankAndHeadsAndHomeKeepsTheNews() => Run(async () =>
+    {
+        var window = Open(false);
+        await SignIn(window, "Steve", "steve-pass");
+        await Until(() => Shows(window, "Steve") && Field<Border>(window, "accountHead").Child is Image);
+        // News read within ten minutes come from the cache, not the portal.
+        await Until(() => File.Exists(Path.Combine(ClientConfiguration.Root, "news", "feed.json")));
+        var feed = JsonNode.Parse(File.ReadAllText(Path.Combine(ClientConfiguration.Root, "news", "feed.json")))!;
+        feed["Articles"]![0]!["Title"] = "Önbellekten";
+        File.WriteAllText(Path.Combine(ClientConfiguration.Root, "news", "feed.json"), feed.ToJsonString());
+        await Call(window, "Home");
+        await Until(() => Shows(window, "Önbellekten"));
+
+        await Call(window, "Profile");
+        var left = ProfilePresentation.Remaining(true, DateTimeOffset.Parse("2030-06-30T00:00:00Z").ToUnixTimeMilliseconds(), DateTimeOffset.UtcNow);
+        await Until(() => Shows(window, left) && !Shows(window, "Karakterin yükleniyor…"));
+        // §a§l: light green, bold.
+        var rank = All<TextBlock>(window).SelectMany(t => t.Inlines?.OfType<Run>() ?? []).Single(r => r.Text == "VIP");
+        Assert.Equal((Color.Parse("#55FF55"), FontWeight.Bold), (((ISolidColorBrush)rank.Foreground!).Color, rank.FontWeight));
+        Click(Labelled(window, "Çıkış yap"));
+        await Until(() => All<Grid>(window).Any(g => g.Name == "LoginLayout"));
+        window.Close();
+    });
+
+    [Fact]
+    public Task PlayHoldsTheWindowAndAccountWhileTheGameRuns() => Run(async () =>
+    {
+        var window = Open(false);
+        PlayTests.SetupRuntime(ClientConfiguration.Root);
+        await SignIn(window, "Steve", "steve-pass");
+        await Until(() => Shows(window, "Steve"));
+        await Call(window, "Launch");
+        Assert.False(Labelled(window, "OYUN AÇIK").IsEnabled);
+        window.Close();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("Oyun açıkken launcher’ı açık tut. Oyundan çıktıktan sonra kapatabilirsin.", Field<TextBlock>(window, "feedback").Text);
+        Click(Named<Button>(window, "SidebarLogout"));
+        Assert.Equal("Önce oyundan çık.", Field<TextBlock>(window, "feedback").Text);
+        await Until(() => All<Button>(window).Any(b => b.Content as string == "▷  OYNA" && b.IsEnabled), 30);
+        window.Close();
+    });
+
+    [Fact]
+    public Task FriendsPageAddsDeclinesFiltersPinsRemovesAndSavesSettings() => Run(async () =>
+    {
+        var window = Open(false);
+        await SignIn(window, "Alex", "alex-pass");
+        await Until(() => Shows(window, "Alex"));
+        await using var steve = new ChatClient(await Stand.SignIn());
+        await using var luna = new ChatClient(await Stand.SignIn("Luna", "luna-pass"));
+        await using var alex = new ChatClient(await Stand.SignIn("Alex", "alex-pass"));
+        await luna.FriendAction("send", "Alex", default);
+        await alex.SaveFriendSettings(new Dictionary<string, bool> { ["online"] = false });
+        try
+        {
+            // The add dialog asks by game name; the other side accepts.
+            await Call(window, "Friends");
+            Click(Labelled(window, "+ Arkadaş ekle"));
+            var dialog = window.OwnedWindows.Single();
+            All<TextBox>(dialog).Single().Text = "Steve";
+            Click(Labelled(dialog, "İstek gönder"));
+            await Until(() => Field<TextBlock>(window, "feedback").Text == "İşlem tamamlandı.");
+            Assert.True(await steve.AnswerRequest("Alex", true));
+            Click(Labelled(window, "İstekler"));
+            await Until(() => All<Button>(window).Any(b => b.Content as string == "Reddet"));
+            Click(Labelled(window, "Reddet"));
+            await Until(() => Shows(window, "Bu filtrede arkadaş yok."));
+
+            // Steve polls, so he is in the client: the counts, the online filter, search and unread.
+            await steve.Refresh();
+            Click(Labelled(window, "Çevrim içi"));
+            await Until(() => Shows(window, "Steve") && Shows(window, "1 çevrim içi · 1 arkadaş · 0 istek"));
+            All<TextBox>(window).Single(t => t.PlaceholderText == "Arkadaş ara…").Text = "zz";
+            await Until(() => Shows(window, "Bu filtrede arkadaş yok."));
+            All<TextBox>(window).Single(t => t.PlaceholderText == "Arkadaş ara…").Text = "";
+            await steve.Send("Alex", "selam");
+            Click(Labelled(window, "Okunmamış"));
+            await Until(() => Shows(window, "1 okunmamış · selam"));
+
+            // Home's friends card lists him too.
+            await steve.Refresh();
+            await Call(window, "Home");
+            await Until(() => Shows(window, "Steve") && Shows(window, "1 çevrim içi"));
+            await Call(window, "Friends");
+            Click(Labelled(window, "Tümü"));
+            MenuItem[] Menu() => (MenuItem[])Labelled(window, "⋯").ContextMenu!.ItemsSource!;
+            Menu()[0].RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            await Until(() => Menu()[0].Header as string == "Sabitlemeyi kaldır");
+
+            // The settings load from the server and save the switched key there.
+            await Call(window, "FriendSettings");
+            var online = All<ToggleSwitch>(window).ElementAt(1);
+            Assert.Equal((false, true), (online.IsChecked, online.IsEnabled));
+            online.IsChecked = true;
+            online.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await Until(() => All<ToggleSwitch>(window).ElementAt(1) is { IsChecked: true, IsEnabled: true });
+            await alex.Refresh();
+            Assert.True(alex.Friends!.Settings.Single(s => s.Key == "online").Enabled);
+            Click(Labelled(window, "×"));
+            Assert.Empty(All<ToggleSwitch>(window));
+
+            Menu().Single(m => m.Header as string == "Arkadaşlıktan çıkar").RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+            Click(Labelled(window.OwnedWindows.Single(), "Evet, çıkar"));
+            await Until(() => Shows(window, "Bu filtrede arkadaş yok."));
+            await steve.Refresh();
+            Assert.DoesNotContain(steve.Friends!.Friends, f => f.Name == "Alex");
+        }
+        finally
+        {
+            await steve.FriendAction("remove", "Alex", default);
+            await alex.FriendAction("decline", "Luna", default);
+            await alex.SaveFriendSettings(new Dictionary<string, bool> { ["online"] = true });
+        }
+        window.Close();
+    });
+
+    [Fact]
+    public Task LinksOpenInTheBrowserOnlyOverHttps() => Run(async () =>
+    {
+        // A stand-in for the desktop's opener records what the shell would open.
+        var bin = Directory.CreateTempSubdirectory("valvoro-open").FullName;
+        var opener = Path.Combine(bin, "xdg-open");
+        File.WriteAllText(opener, "#!/bin/sh\necho \"$1\" >> \"$0.log\"\n");
+        File.SetUnixFileMode(opener, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            var window = Open(false);
+            typeof(MainWindow).GetMethod("OpenUrl", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, ["http://account.example/register"]);
+            Click(Labelled(window, "Hesap oluştur ↗"));
+            await Until(() => File.Exists(opener + ".log"));
+            Assert.Equal(["https://account.example/register"], File.ReadAllLines(opener + ".log"));
+            window.Close();
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); Directory.Delete(bin, true); }
     });
 }
