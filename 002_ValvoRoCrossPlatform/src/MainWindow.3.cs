@@ -86,6 +86,8 @@ public sealed partial class MainWindow : Window
         _ = Load();
         async Task Load()
         {
+            // Each load takes its own new generation, so a slower earlier load cannot replace a newer one.
+            var current = ++generation;
             contentQuery = query.Text ?? "";
             var request = new ContentSearchRequest(contentKind, contentQuery,
                 new[] { "En çok indirilen", "En yeni", "Son güncellenen" }[Math.Max(0, sort.SelectedIndex)].Replace("En çok indirilen", "downloads").Replace("En yeni", "newest").Replace("Son güncellenen", "updated"),

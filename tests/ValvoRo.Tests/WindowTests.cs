@@ -123,7 +123,8 @@ public class WindowTests
         await Call(window, "Discovery");
         All<TextBox>(window).Single(t => t.PlaceholderText == "İçerik ara…").Text = "flashback";
         Click(Labelled(window, "Ara"));
-        await Until(() => Shows(window, "Flashback") && All<Button>(window).Any(b => b.Content as string == "Kur" && b.IsEnabled));
+        // The search's page, not the opening one it replaces.
+        await Until(() => Shows(window, "Flashback") && !Shows(window, "Fabric API") && All<Button>(window).Any(b => b.Content as string == "Kur" && b.IsEnabled));
         Click(Labelled(window, "Kur"));
         var mods = Path.Combine(ClientConfiguration.GameDirectory, "mods");
         await Until(() => Shows(window, "Kurulum tamamlandı."));
