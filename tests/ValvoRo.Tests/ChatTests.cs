@@ -117,8 +117,10 @@ public class ChatTests
             for (var i = 2; i <= 51; i++) await alex.Send("Luna", i.ToString());
             var page = await luna.History("Alex");
             Assert.Equal((50, "2", "51"), (page.Length, page[0].Text, page[^1].Text));
-            Assert.Equal(first, Assert.Single(await luna.History("Alex", page[0].Id)));
-            Assert.Empty(await luna.History("Alex", first.Id));
+            // Other tests may have talked in this pair before: the page before holds the first message last.
+            var older = await luna.History("Alex", page[0].Id);
+            Assert.Equal(first, older[^1]);
+            Assert.Empty(await luna.History("Alex", older[0].Id));
 
             // Once the friendship ends, messages are refused.
             Assert.Equal("done", Word(await luna.FriendAction("remove", "Alex", default)));
