@@ -28,7 +28,7 @@ public sealed partial class MainWindow : Window
         line.Children.Add(query);
         var sort = new ComboBox { ItemsSource = new[] { "En çok indirilen", "En yeni", "Son güncellenen" }, SelectedIndex = 0, Width = 175 };
         line.Children.Add(sort);
-        line.Children.Add(Button("Ara", () => { _ = Load(); }));
+        line.Children.Add(Button("Ara", () => { contentPage = 0; _ = Load(); }));
         Grid.SetRow(line, 1); controls.Children.Add(line);
         var scroll = new ScrollViewer { Content = root };
         Grid.SetRow(scroll, 2); controls.Children.Add(scroll);
@@ -91,12 +91,14 @@ public sealed partial class MainWindow : Window
                 new[] { "En çok indirilen", "En yeni", "Son güncellenen" }[Math.Max(0, sort.SelectedIndex)].Replace("En çok indirilen", "downloads").Replace("En yeni", "newest").Replace("Son güncellenen", "updated"),
                 contentPage, ["1.21.3", "1.21.4", "1.21.5", "26.2"]);
             try { var results = await catalog.SearchAsync(request, lifetime.Token);
-                await Dispatcher.UIThread.InvokeAsync(() => { if (current != generation) return; root.Children.Clear();
+                await Dispatcher.UIThread.InvokeAsync(() => { if (current != generation) return; root.Children.Clear(); root.RowDefinitions.Clear();
                     // A full page of exactly 20 hits means more may follow; fewer (for example 13)
                     // marks the last page and disables "Sonraki".
-                    next.IsEnabled = results.RootElement.GetProperty("hits").GetArrayLength() == 20;
+                    next.IsEnabled = results.RootElement.GetProperty("hits").GetArrayLength() == 20; previous.IsEnabled = contentPage > 0;
                     if (results.RootElement.GetProperty("hits").GetArrayLength() == 0) root.Children.Add(Text("Bu sürüm için uygun sonuç bulunamadı.", 13, "#98AFB7"));
-                    else foreach (var hit in results.RootElement.GetProperty("hits").EnumerateArray()) root.Children.Add(DiscoveryCard(hit, contentKind, current)); }); }
+                    else foreach (var hit in results.RootElement.GetProperty("hits").EnumerateArray()) { var card = DiscoveryCard(hit, contentKind, current);
+                        // Two cards a row: without a cell every card would cover the one before it.
+                        if (root.Children.Count % 2 == 0) root.RowDefinitions.Add(new(GridLength.Auto)); Grid.SetRow(card, root.Children.Count / 2); Grid.SetColumn(card, root.Children.Count % 2); root.Children.Add(card); } }); }
             catch (Exception error) when (current == generation) { await Dispatcher.UIThread.InvokeAsync(() => Notice("İçerik kataloğu şu anda kullanılamıyor.\n" + error.Message)); } }
     }
 
