@@ -153,7 +153,7 @@ public sealed class ContentCatalog(HttpClient? http)
             await using (var verify = File.OpenRead(temporary))
                 if (!CryptographicOperations.FixedTimeEquals(await SHA512.HashDataAsync(verify, token), Convert.FromHexString(sha512))) throw new InvalidDataException("İndirilen içerik doğrulanamadı.");
             // One copy per project: the previous file goes first, unless it was altered since its install (Remove keeps it and throws).
-            if (Installations.Find(id, kind) is { } previous) Installations.Remove(previous);
+            if ((Installations.Find(id, kind) ?? await Installations.FindExistingAsync(http, id, kind)) is { } previous) Installations.Remove(previous);
             File.Move(temporary, Path.Combine(folder, name), true);
             Installations.Record(new(id, kind, name, sha512, version.GetProperty("id").GetString()!));
         }
