@@ -69,23 +69,26 @@ public static class SkinImages
             canvas.Clear(SKColors.Transparent);
             bool slim = source.Width < 64 || source.Height < 64;
             int arm = slim ? 3 : 4;
-            int armLeft = slim ? 4 : 4;
-            int rightArmLeft = slim ? -3 : -4;
+            // The figure is seen from the front: the right arm left of the torso, the left arm right of it.
+            int armLeft = 48 - arm * 4;
+            int rightArmLeft = 80;
+            // In the body picture the face sits centred over the torso.
+            int face = body ? 48 : 8;
 
-            Draw(8, 8, 8, 8, 8, 8, 32, 32);
+            Draw(8, 8, 8, 8, face, 8, 32, 32);
             // The overlay layer is drawn over the face at the same 4x scale.
-            Draw(40, 8, 8, 8, 8, 8, 32, 32);
+            Draw(40, 8, 8, 8, face, 8, 32, 32);
             if (body)
             {
-                // Body parts use 10x scale: the 8x12 torso becomes 80x120.
-                Draw(20, 20, 8, 12, 40, 40, 80, 120);
-                Draw(44, 20, arm, 12, armLeft, 40, arm * 10, 120);
-                Draw(36, 52, arm, 12, rightArmLeft, 40, arm * 10, 120);
-                Draw(4, 20, 4, 12, 0, 88, 40, 120);
-                Draw(4, 52, 4, 12, 40, 88, 40, 120);
-                Draw(20, 36, 8, 12, 40, 88, 80, 120);
-                Draw(44, 36, arm, 12, armLeft, 88, arm * 10, 120);
-                Draw(52, 52, arm, 12, rightArmLeft, 88, arm * 10, 120);
+                // Body parts use the head's 4x scale below it: the 8x12 torso becomes 32x48.
+                Draw(20, 20, 8, 12, 48, 40, 32, 48);
+                Draw(44, 20, arm, 12, armLeft, 40, arm * 4, 48);
+                Draw(36, 52, arm, 12, rightArmLeft, 40, arm * 4, 48);
+                Draw(4, 20, 4, 12, 48, 88, 16, 48);
+                Draw(20, 52, 4, 12, 64, 88, 16, 48);
+                Draw(20, 36, 8, 12, 48, 40, 32, 48);
+                Draw(44, 36, arm, 12, armLeft, 40, arm * 4, 48);
+                Draw(52, 52, arm, 12, rightArmLeft, 40, arm * 4, 48);
             }
             token.ThrowIfCancellationRequested();
 
