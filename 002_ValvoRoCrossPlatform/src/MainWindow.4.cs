@@ -41,7 +41,7 @@ public sealed partial class MainWindow : Window
         {
             // Only presses on the dimmed backdrop itself count; presses that bubble up from inside
             // the panel have a different source.
-            if (e.Source == overlay) CloseFriendSettings(true);
+            if (e.Source == overlay) FriendSettings();
         };
 
         var panel = new Border
@@ -62,7 +62,7 @@ public sealed partial class MainWindow : Window
         header.Spacing = 10;
         var title = new Grid { ColumnDefinitions = new("*,Auto") };
         title.Children.Add(Text("Arkadaşlık ayarları", 22, "#FFFFFF"));
-        var close = Button("×", () => CloseFriendSettings(true));
+        var close = Button("×", FriendSettings);
         close.Width = 30;
         close.Height = 30;
         close.Padding = new(0);
@@ -159,7 +159,7 @@ public sealed partial class MainWindow : Window
         content.Children.Add(note);
         overlay.KeyDown += (_, e) =>
         {
-            if (e.Key == Key.Escape) CloseFriendSettings(true);
+            if (e.Key == Key.Escape) FriendSettings();
         };
         // Focus is placed inside the overlay so the Escape KeyDown can bubble up to it.
         close.Focus();
