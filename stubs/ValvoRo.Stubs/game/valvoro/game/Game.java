@@ -1,6 +1,7 @@
 // Stand-in for the game (the client jar the launcher installs): reads the arguments it was started with, joins
 // the server given by --quickPlayMultiplayer host:port (or --server/--port) with a login handshake packet,
-// prints the server's answer line to stdout and <gameDir>/logs/latest.log, and exits on its own.
+// prints the server's answer line to stdout and <gameDir>/logs/latest.log, stays connected while it plays, and
+// exits on its own.
 package valvoro.game;
 
 import java.io.*;
@@ -11,6 +12,8 @@ import java.util.*;
 
 public final class Game {
     static final int PROTOCOL = 775;
+    /** How long the stand-in plays before it quits: VALVORO_STUB_GAME_SECONDS, 2 by default. */
+    static final long PLAY_MS = 1000L * Long.parseLong(Objects.requireNonNullElse(System.getenv("VALVORO_STUB_GAME_SECONDS"), "2"));
     static PrintStream log;
 
     public static void main(String[] args) throws Exception {
@@ -26,14 +29,13 @@ public final class Game {
         String host = options.get("--server"), port = options.getOrDefault("--port", "25565");
         String quick = options.get("--quickPlayMultiplayer");
         if (quick != null) { int colon = quick.lastIndexOf(':'); host = quick.substring(0, colon); port = quick.substring(colon + 1); }
-        if (host == null) say("Sunucu verilmedi; ana menüde bekleniyor.");
+        if (host == null) { say("Sunucu verilmedi; ana menüde bekleniyor."); Thread.sleep(PLAY_MS); }
         else join(host, Integer.parseInt(port));
-        Thread.sleep(2000);
         say("Oyun kapanıyor.");
     }
 
     /** Handshake (packet 0: protocol, host, port, next state 2 = login), VarInt-framed; then one line back. */
-    static void join(String host, int port) {
+    static void join(String host, int port) throws InterruptedException {
         try (Socket socket = new Socket()) {
             socket.connect(new InetSocketAddress(host, port), 5000);
             socket.setSoTimeout(20000);
@@ -49,6 +51,8 @@ public final class Game {
             socket.getOutputStream().flush();
             String answer = new BufferedReader(new InputStreamReader(socket.getInputStream(), StandardCharsets.UTF_8)).readLine();
             say(answer == null ? "Sunucu bağlantıyı yanıtsız kapattı." : "Sunucu: " + answer);
+            // The player stays on the server while the game runs.
+            Thread.sleep(PLAY_MS);
         } catch (IOException e) {
             say("Sunucuya bağlanılamadı: " + e.getMessage());
         }
