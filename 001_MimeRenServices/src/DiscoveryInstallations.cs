@@ -17,9 +17,11 @@ public sealed class DiscoveryInstallations
     private readonly string indexPath;
     private readonly SemaphoreSlim scanGate = new(1, 1);
     /// <summary>
-    /// Hash lookup results are cached per kind. Record and Remove clear the cache for that kind.
+    /// Hash lookup results are cached per kind. Record and Remove clear the cache for that kind,
+    /// outside the scan gate, and count the change so a scan running meanwhile keeps no stale result.
     /// </summary>
-    private readonly Dictionary<string, List<InstalledContent>> discovered = new();
+    private readonly ConcurrentDictionary<string, List<InstalledContent>> discovered = new();
+    private int changes;
 
     public DiscoveryInstallations(string gameDirectory)
     {
@@ -86,6 +88,7 @@ public sealed class DiscoveryInstallations
         {
             if (!discovered.TryGetValue(kind, out var entries))
             {
+                var seen = Volatile.Read(ref changes);
                 entries = [];
                 var folder = Folder(kind);
                 if (Directory.Exists(folder))
@@ -114,6 +117,7 @@ public sealed class DiscoveryInstallations
                 // Results are cached even when empty, so files added later stay unseen until
                 // Record or Remove runs for this kind.
                 discovered[kind] = entries;
+                if (seen != Volatile.Read(ref changes)) discovered.TryRemove(kind, out _);
             }
             // File existence is rechecked on every call, since the cache can go stale.
             return entries.LastOrDefault(x => x.ProjectId == projectId && File.Exists(SafePath(kind, x.FileName)));
@@ -161,7 +165,7 @@ public sealed class DiscoveryInstallations
     {
         SafePath(entry.Kind, entry.FileName);
         // Keeps at most one index entry per project and kind.
-        var entries = ReadIndex(); entries.RemoveAll(x => x.ProjectId == entry.ProjectId && x.Kind == entry.Kind); entries.Add(entry); WriteIndex(entries); discovered.Remove(entry.Kind);
+        var entries = ReadIndex(); entries.RemoveAll(x => x.ProjectId == entry.ProjectId && x.Kind == entry.Kind); entries.Add(entry); WriteIndex(entries); Interlocked.Increment(ref changes); discovered.TryRemove(entry.Kind, out _);
     }
 
     public void Remove(InstalledContent entry)
@@ -180,6 +184,6 @@ public sealed class DiscoveryInstallations
             File.Delete(path);
         }
         // The index entry is dropped even when the file was already gone.
-        var entries = ReadIndex(); entries.RemoveAll(x => x.ProjectId == entry.ProjectId && x.Kind == entry.Kind); WriteIndex(entries); discovered.Remove(entry.Kind);
+        var entries = ReadIndex(); entries.RemoveAll(x => x.ProjectId == entry.ProjectId && x.Kind == entry.Kind); WriteIndex(entries); Interlocked.Increment(ref changes); discovered.TryRemove(entry.Kind, out _);
     }
 }

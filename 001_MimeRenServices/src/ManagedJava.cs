@@ -116,10 +116,11 @@ public static class ManagedJava
         token.ThrowIfCancellationRequested();
         string? previous = null;
         // The old install is moved aside first, then restored if the new folder could not take its
-        // place.
+        // place, and deleted once it has.
         if (Directory.Exists(target)) { RejectLinks(Root, target); previous = target + ".previous-" + Guid.NewGuid().ToString("N"); Directory.Move(target, previous); }
         try { Directory.Move(extracted, target); }
         catch { if (previous is not null && !Directory.Exists(target)) Directory.Move(previous, target); throw; }
+        if (previous is not null) Directory.Delete(previous, true);
         status("Java 25 kuruldu. Oyun hazırlanıyor…");
         return Resolve(target, package.Executable);
         }

@@ -36,6 +36,9 @@ internal sealed class MacGlass : IDisposable
     static extern byte Flag(IntPtr target, IntPtr selector);
     [DllImport(ObjC, EntryPoint = "objc_msgSend")]
     static extern Rect Bounds(IntPtr target, IntPtr selector);
+    // On x86_64 a 32-byte struct comes back through a hidden pointer, which only the stret variant expects.
+    [DllImport(ObjC, EntryPoint = "objc_msgSend_stret")]
+    static extern Rect BoundsStret(IntPtr target, IntPtr selector);
     [DllImport(ObjC, EntryPoint = "objc_msgSend")]
     static extern IntPtr Init(IntPtr target, IntPtr selector, Rect frame);
     [DllImport(ObjC, EntryPoint = "objc_msgSend")]
@@ -70,7 +73,7 @@ internal sealed class MacGlass : IDisposable
         var material = new MacGlass();
         // The frame is taken from the content view's bounds, so the effect covers the whole
         // content area from the start.
-        material.view = Init(Get(glass, Sel("alloc")), Sel("initWithFrame:"), Bounds(parent, Sel("bounds")));
+        material.view = Init(Get(glass, Sel("alloc")), Sel("initWithFrame:"), RuntimeInformation.ProcessArchitecture == Architecture.X64 ? BoundsStret(parent, Sel("bounds")) : Bounds(parent, Sel("bounds")));
         if (material.view == IntPtr.Zero) return null;
         if (native) Scalar(material.view, Sel("setCornerRadius:"), 16);
         else { Number(material.view, Sel("setBlendingMode:"), 0); Number(material.view, Sel("setMaterial:"), 13); Number(material.view, Sel("setState:"), 0); }

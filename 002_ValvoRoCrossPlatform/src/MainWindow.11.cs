@@ -101,7 +101,7 @@ public sealed partial class MainWindow : Window
     }
     private async void RemoveSelected(JsonElement item, InstalledContent? installed)
     {
-        if (contentBusy || game.Running) { Notice("İçerik değiştirmeden önce oyundan çık."); return; }
+        if (contentBusy || game.Running) { Notice(game.Running ? "İçerik değiştirmeden önce oyundan çık." : "Diğer kurulumun bitmesini bekle."); return; }
         if (installed is null) return;
         var panel = Stack();
         panel.Children.Add(Text($"{item.GetProperty("title").GetString()} kaldırılsın mı?", 18, "#EFF4F4"));

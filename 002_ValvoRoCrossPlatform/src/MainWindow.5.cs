@@ -115,10 +115,6 @@ public sealed partial class MainWindow : Window
                 new Setter(Avalonia.Controls.Button.PaddingProperty, new Thickness(12, 9))
             }
         });
-        target.Add(new Style(s => s.OfType<Button>().Class("expander-header").Class(":pointerover").Template().OfType<ContentPresenter>())
-        {
-            Setters = { new Setter(ContentPresenter.BackgroundProperty, Brushes.Transparent) }
-        });
         target.Add(new Style(s => s.OfType<Button>().Class("quiet"))
         {
             Setters = { new Setter(Avalonia.Controls.Button.BackgroundProperty, Brushes.Transparent) }
@@ -166,6 +162,11 @@ public sealed partial class MainWindow : Window
         target.Add(new Style(s => s.OfType<Button>().Class(":pointerover").Template().OfType<ContentPresenter>())
         {
             Setters = { new Setter(ContentPresenter.BackgroundProperty, Brush("#2B3B3D")), new Setter(ContentPresenter.ForegroundProperty, Brush("#E7F2ED")) }
+        });
+        // This comes after the general hover rule, so a hovered expander header keeps no fill.
+        target.Add(new Style(s => s.OfType<Button>().Class("expander-header").Class(":pointerover").Template().OfType<ContentPresenter>())
+        {
+            Setters = { new Setter(ContentPresenter.BackgroundProperty, Brushes.Transparent) }
         });
         // These come after the general hover rule, so on macOS they replace its fill for active
         // nav buttons and hovered primary buttons.

@@ -218,7 +218,7 @@ public sealed partial class MainWindow : Window
         rows.Add(new MenuItem { Header = card, IsEnabled = false });
         rows.Add(new Separator());
         item("Profilimi görüntüle", Profile);
-        item("Hesap ayarları", Profile);
+        item("Hesap ayarları", () => OpenUrl("https://accounts.example/profile"));
         item("Hesap değiştir", async () => await Logout());
         rows.Add(new Separator());
         item("Çıkış yap", async () => await Logout());
@@ -326,7 +326,7 @@ public sealed partial class MainWindow : Window
 
     async Task SwitchAccount() => await Logout();
     async Task UpdateNow() => await ApplyMacUpdate();
-    async void MacUpdateClick(object? s, EventArgs e) => await CheckMacUpdate();
+    async void MacUpdateClick(object? s, EventArgs e) => await ApplyMacUpdate();
     /// <summary>
     /// Stops the periodic checks and releases the native glass attachment, if one was made.
     /// </summary>

@@ -86,9 +86,10 @@ public sealed partial class MainWindow : Window
         };
         var close = new Button { Content = "‹ Geri", Classes = { "quiet" }, Width = MacDesign ? 64 : 72, Height = MacDesign ? 29 : 32, CornerRadius = new CornerRadius(MacDesign ? 7 : 8), HorizontalContentAlignment = HorizontalAlignment.Center, Background = Brush(MacDesign ? "#101719" : "#17242B"), Foreground = Brush(MacDesign ? "#DDE7E3" : "#ECF4F1"), BorderBrush = Brush("#394049"), FontSize = MacDesign ? 11 : 13 };
         close.Click += (_, _) => CloseChat(true);
-        var peerInfo = new StackPanel{Spacing=1,VerticalAlignment=VerticalAlignment.Center,Children={Text(peer,MacDesign?13:16,MacDesign?"#E4EAE7":"#F3F6F8"),Text(MacDesign?"♡  çevrimiçi  ·  şifreli":"✓ oyun içinde",10,MacDesign?"#849D90":"#2E7D4F")}};
+        var peerInfo = new StackPanel{[Grid.ColumnProperty]=2,Spacing=1,VerticalAlignment=VerticalAlignment.Center,Children={Text(peer,MacDesign?13:16,MacDesign?"#E4EAE7":"#F3F6F8"),Text(MacDesign?"♡  çevrimiçi  ·  şifreli":"✓ oyun içinde",10,MacDesign?"#849D90":"#2E7D4F")}};
         var secured = Text(MacDesign ? "Şifreli" : "⌄",MacDesign?10:12,MacDesign?"#6E817C":"#DDE5E2");
         secured.VerticalAlignment = VerticalAlignment.Center;
+        Grid.SetColumn(secured, 3);
         var header = new Border
         {
             Background = MacDesign ? Brush("#0E1315") : GlassSurface(),
@@ -96,10 +97,10 @@ public sealed partial class MainWindow : Window
             BorderThickness = new Thickness(0, 0, 0, 1),
             Padding = new Thickness(MacDesign ? 12 : 16, 0),
             Height = MacDesign ? 40 : 64,
-            Child = new Grid { ColumnDefinitions = new ColumnDefinitions("40,10,*,Auto"), VerticalAlignment = VerticalAlignment.Center, Children =
+            Child = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,40,*,Auto"), VerticalAlignment = VerticalAlignment.Center, Children =
             {
                 close,
-                new Border { Width = MacDesign ? 26 : 30, Height = MacDesign ? 26 : 30, CornerRadius = new CornerRadius(999), Background = Brush("#31353B"), ClipToBounds = true, Child = new Rectangle { Width = MacDesign ? 26 : 30, Height = MacDesign ? 26 : 30, Fill = new ImageBrush(ModAssets.Image(playerPage)) { Stretch = Stretch.UniformToFill, AlignmentX = AlignmentX.Left, AlignmentY = AlignmentY.Top}, ClipToBounds = true } },
+                new Border { [Grid.ColumnProperty] = 1, Width = MacDesign ? 26 : 30, Height = MacDesign ? 26 : 30, CornerRadius = new CornerRadius(999), Background = Brush("#31353B"), ClipToBounds = true, Child = new Rectangle { Width = MacDesign ? 26 : 30, Height = MacDesign ? 26 : 30, Fill = new ImageBrush(ModAssets.Image(playerPage)) { Stretch = Stretch.UniformToFill, AlignmentX = AlignmentX.Left, AlignmentY = AlignmentY.Top}, ClipToBounds = true } },
                 peerInfo,
                 secured
             } }

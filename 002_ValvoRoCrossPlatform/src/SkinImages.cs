@@ -47,8 +47,11 @@ public static class SkinImages
         CancellationToken token)
     {
         // Caching the task rather than the bytes lets concurrent requests for one texture share a
-        // single download.
-        var bytes = await cache.GetOrAdd(texture, Read);
+        // single download. A failed download leaves the cache, so a later request tries again.
+        var download = cache.GetOrAdd(texture, Read);
+        byte[] bytes;
+        try { bytes = await download; }
+        catch { cache.TryRemove(KeyValuePair.Create(texture, download)); throw; }
         // Cancellation is checked only after the shared download, which runs with no token, so one
         // caller cancelling cannot abort it for others.
         token.ThrowIfCancellationRequested();
@@ -67,7 +70,10 @@ public static class SkinImages
         using (var canvas = new SKCanvas(target))
         {
             canvas.Clear(SKColors.Transparent);
-            bool slim = source.Width < 64 || source.Height < 64;
+            // The texture's size does not tell the slim model: a legacy 64x32 skin has classic arms.
+            bool slim = false;
+            // A legacy skin has no left arm and leg of its own; they repeat the right ones.
+            bool legacy = source.Height < 64;
             int arm = slim ? 3 : 4;
             // The figure is seen from the front: the right arm left of the torso, the left arm right of it.
             int armLeft = 48 - arm * 4;
@@ -83,9 +89,9 @@ public static class SkinImages
                 // Body parts use the head's 4x scale below it: the 8x12 torso becomes 32x48.
                 Draw(20, 20, 8, 12, 48, 40, 32, 48);
                 Draw(44, 20, arm, 12, armLeft, 40, arm * 4, 48);
-                Draw(36, 52, arm, 12, rightArmLeft, 40, arm * 4, 48);
+                Draw(legacy ? 44 : 36, legacy ? 20 : 52, arm, 12, rightArmLeft, 40, arm * 4, 48);
                 Draw(4, 20, 4, 12, 48, 88, 16, 48);
-                Draw(20, 52, 4, 12, 64, 88, 16, 48);
+                Draw(legacy ? 4 : 20, legacy ? 20 : 52, 4, 12, 64, 88, 16, 48);
                 Draw(20, 36, 8, 12, 48, 40, 32, 48);
                 Draw(44, 36, arm, 12, armLeft, 40, arm * 4, 48);
                 Draw(52, 52, arm, 12, rightArmLeft, 40, arm * 4, 48);

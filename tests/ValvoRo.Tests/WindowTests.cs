@@ -1,3 +1,5 @@
+using System.Collections.Concurrent;
+using System.Net;
 using System.Reflection;
 using System.Text.Json.Nodes;
 using Avalonia;
@@ -10,6 +12,7 @@ using Avalonia.Media;
 using Avalonia.Skia;
 using Avalonia.Threading;
 using MimeRen.Services;
+using SkiaSharp;
 using ValvoRo.CrossPlatform;
 
 namespace ValvoRo.Tests;
@@ -121,6 +124,12 @@ public class WindowTests
     {
         var window = Open(false);
         await Call(window, "Discovery");
+        // A full first page pages on; "Önceki" comes on there and leads back.
+        await Until(() => Shows(window, "Fabric API"));
+        Click(Labelled(window, "Sonraki →"));
+        await Until(() => Labelled(window, "← Önceki").IsEnabled && !Labelled(window, "Sonraki →").IsEnabled);
+        Click(Labelled(window, "← Önceki"));
+        await Until(() => !Labelled(window, "← Önceki").IsEnabled && Labelled(window, "Sonraki →").IsEnabled);
         All<TextBox>(window).Single(t => t.PlaceholderText == "İçerik ara…").Text = "flashback";
         Click(Labelled(window, "Ara"));
         // The search's page, not the opening one it replaces.
@@ -307,6 +316,42 @@ public class WindowTests
             await alex.SaveFriendSettings(new Dictionary<string, bool> { ["online"] = true });
         }
         window.Close();
+    });
+
+    [Fact]
+    public Task UpdateButtonAppliesThePreparedUpdate() => Run(async () =>
+    {
+        var window = Open(false);
+        using var http = SignedUpdates.CreateClient();
+        var candidate = await MacLauncherUpdates.Prepare(http, await http.GetStringAsync(new Uri(ClientConfiguration.Origin, "/stub/mac-release-key")), null, default, null);
+        typeof(MainWindow).GetField("macUpdate", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(window, candidate);
+        typeof(MainWindow).GetField("contentBusy", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(window, true);
+        // Ready, it is applied, not checked again: an install still running holds it back.
+        await Call(window, "MacUpdateClick", window, EventArgs.Empty);
+        await Until(() => Field<TextBlock>(window, "feedback").Text == "Güncelleme hazır. Oyun ve indirmeler bittikten sonra yeniden başlatabilirsin.");
+        window.Close();
+    });
+
+    [Fact]
+    public Task SkinsRetryAFailedDownloadAndDrawLegacySkinsWhole() => Run(async () =>
+    {
+        var cache = (ConcurrentDictionary<string, Task<byte[]>>)typeof(SkinImages).GetField("cache", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        var texture = (await PlayerProfile.Read(await Stand.SignIn(), default))!.Profile!.SkinTexture!;
+        cache.TryRemove(texture, out _);
+        var proxy = HttpClient.DefaultProxy;
+        HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:9");
+        try { await Assert.ThrowsAsync<HttpRequestException>(() => SkinImages.Head(texture, default)); }
+        finally { HttpClient.DefaultProxy = proxy; }
+        Assert.NotNull(await SkinImages.Head(texture, default));
+
+        // A legacy 64x32 skin: classic four-pixel arms, and its left arm and leg repeat the right ones.
+        using var legacy = new SKBitmap(64, 32);
+        legacy.Erase(SKColors.SaddleBrown);
+        cache["legacy"] = Task.FromResult(legacy.Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        using var png = new MemoryStream();
+        (await SkinImages.Body("legacy", default)).Save(png);
+        using var body = SKBitmap.Decode(png.ToArray());
+        Assert.All(new[] { (32, 60), (95, 60), (70, 100) }, p => Assert.Equal(255, body.GetPixel(p.Item1, p.Item2).Alpha));
     });
 
     [Fact]
