@@ -136,11 +136,11 @@ public sealed class ChatClient(SocialSession session) : IAsyncDisposable
     }
 
     public async Task<bool> AnswerRequest(string name, bool accept) =>
-        Word(await FriendAction(accept ? "accept" : "decline", name, stop.Token).ConfigureAwait(false)) == "done";
+        StatusOf(await FriendAction(accept ? "accept" : "decline", name, stop.Token).ConfigureAwait(false)) == "done";
 
     /// <summary>Asks the game server to move this account to the friend's server.</summary>
     public async Task<bool> RequestJoin(string name) =>
-        Word(await FriendAction("join", name, stop.Token).ConfigureAwait(false)) is "done" or "pending" or "dispatched";
+        StatusOf(await FriendAction("join", name, stop.Token).ConfigureAwait(false)) is "done" or "pending" or "dispatched";
 
     /// <summary>Joins the peer of the conversation on screen.</summary>
     public Task<bool> JoinSmp() => opened is { } peer ? RequestJoin(peer) : Task.FromResult(false);
@@ -149,7 +149,7 @@ public sealed class ChatClient(SocialSession session) : IAsyncDisposable
     public async Task SaveFriendSettings(IReadOnlyDictionary<string, bool> values)
     {
         foreach (var (key, enabled) in values)
-            if (Word(await FriendAction("setting", session.Username, stop.Token, key, enabled).ConfigureAwait(false)) is var status and not "done")
+            if (StatusOf(await FriendAction("setting", session.Username, stop.Token, key, enabled).ConfigureAwait(false)) is var status and not "done")
                 throw new InvalidOperationException($"Ayar kaydedilemedi: {status}");
     }
 
@@ -160,7 +160,7 @@ public sealed class ChatClient(SocialSession session) : IAsyncDisposable
         http.Dispose();
     }
 
-    static string? Word(JsonElement reply) => reply.TryGetProperty("status", out var value) ? value.GetString() : null;
+    static string? StatusOf(JsonElement reply) => reply.TryGetProperty("status", out var value) ? value.GetString() : null;
 
     async Task<string> Call(HttpMethod method, string path, object? body, CancellationToken token)
     {

@@ -49,7 +49,7 @@ public static class GameTransport
     public static async Task Start(string gameUsername)
     {
         Stop();
-        const int TransportProtocol = 2;
+        const int ProtocolVersion = 2;
         var gameHost = ClientConfiguration.GameHost;
         const string relayTarget = "play.server.example:25565";
         // The name is checked before any network call: 1 to 16 ASCII letters, digits or
@@ -67,7 +67,7 @@ public static class GameTransport
         }
         // The reply must match the configured host, port 5001 and one of two targets, and carry a
         // 64-char lowercase hex key hash, or nothing starts.
-        if (reply is null || reply.Protocol != TransportProtocol || reply.Host != gameHost ||
+        if (reply is null || reply.Protocol != ProtocolVersion || reply.Host != gameHost ||
             (reply.Target != $"{gameHost}:5000" && reply.Target != relayTarget) || reply.Port != 5001 || !Regex.IsMatch(reply.SpkiSha256??"","^[a-f0-9]{64}$")) throw new InvalidDataException("Güvenli sunucu bağlantısı yapılandırılamadı.");
         config=reply;lifetime=new();
         // Port 0 lets the OS pick a free loopback port, which Address reports.
@@ -104,12 +104,12 @@ public static class GameTransport
             // The server is accepted only by its pinned key hash.
             using var tls=new SslStream(remote.GetStream(),false,(_,cert,_,_)=>TransportProtocol.CertificateMatches(cert,settings.SpkiSha256));
             await tls.AuthenticateAsClientAsync(TransportTls.Options(settings.Host),timeout.Token);if(!TransportTls.Allowed(tls.SslProtocol))throw new System.Security.Authentication.AuthenticationException();
-            await TransportProtocol.Write(tls,new{protocol=2,version=handshake.Item2,username=gameUsername},timeout.Token);
-            using var challenge=await TransportProtocol.Read(tls,timeout.Token);var c=challenge.RootElement;
-            var nonce=c.GetProperty("challenge").GetString()??"";var username=c.GetProperty("username").GetString()??"";
-            var uuid=c.GetProperty("uuid").GetString()??"";if(!Regex.IsMatch(nonce,"^[a-f0-9]{64}$")||!username.Equals(gameUsername,StringComparison.Ordinal)||!Guid.TryParse(uuid,out _))throw new InvalidDataException();
+            await TransportProtocol.Write(tls,new{protocol=2,version=handshake.Next,username=gameUsername},timeout.Token);
+            using var challenge=await TransportProtocol.Read(tls,timeout.Token);var root=challenge.RootElement;
+            var nonce=root.GetProperty("challenge").GetString()??"";var username=root.GetProperty("username").GetString()??"";
+            var uuid=root.GetProperty("uuid").GetString()??"";if(!Regex.IsMatch(nonce,"^[a-f0-9]{64}$")||!username.Equals(gameUsername,StringComparison.Ordinal)||!Guid.TryParse(uuid,out _))throw new InvalidDataException();
             var ticket="";var account=Volatile.Read(ref identity);
-            if(handshake.Item2==2&&account?.Available==true&&account.Username.Equals(gameUsername,StringComparison.OrdinalIgnoreCase))
+            if(handshake.Next==2&&account?.Available==true&&account.Username.Equals(gameUsername,StringComparison.OrdinalIgnoreCase))
             {try{using HttpClient http=SignedUpdates.CreateClient();
                 using var request=new HttpRequestMessage(HttpMethod.Post,new Uri(ClientConfiguration.Origin,"/api/client/autologin/transport-ticket"));request.Headers.Authorization=new("Bearer",await account.Get(timeout.Token));
                 request.Content=JsonContent.Create(new{challenge=nonce,username=gameUsername,uuid});
@@ -121,7 +121,7 @@ public static class GameTransport
                 catch(HttpRequestException){}catch(InvalidOperationException){}}
             await TransportProtocol.Write(tls,new{ticket},timeout.Token);
             using var ack=await TransportProtocol.Read(tls,timeout.Token);if(!ack.RootElement.GetProperty("ready").GetBoolean())throw new InvalidDataException();
-            await tls.WriteAsync(handshake.Item1,timeout.Token);await tls.FlushAsync(timeout.Token);
+            await tls.WriteAsync(handshake.Raw,timeout.Token);await tls.FlushAsync(timeout.Token);
             // After this, failures are no longer reported.
             timeout.CancelAfter(Timeout.InfiniteTimeSpan);forwarding=true;
             var up = game.CopyToAsync(tls, timeout.Token); var down = tls.CopyToAsync(game, timeout.Token);

@@ -38,12 +38,12 @@ public static class PlayerProfile
         int count = 0, read;
         while (count < bytes.Length && (read = await stream.ReadAsync(bytes.AsMemory(count), cancellation).ConfigureAwait(false)) > 0) count += read;
         if (count > 8192) throw new InvalidDataException();
-        var document = JsonSerializer.Deserialize<ProfileReply>(bytes.AsSpan(0, count), new JsonSerializerOptions(JsonSerializerDefaults.Web));
-        if (document is null || document.Status is not ("ready" or "pending" or "unavailable" or "not_found" or "error")) throw new InvalidDataException();
+        var reply = JsonSerializer.Deserialize<ProfileReply>(bytes.AsSpan(0, count), new JsonSerializerOptions(JsonSerializerDefaults.Web));
+        if (reply is null || reply.Status is not ("ready" or "pending" or "unavailable" or "not_found" or "error")) throw new InvalidDataException();
         // Field-by-field schema check of a known-good reply, so a hostile/garbled body can never reach rendering.
-        if (document.Status == "ready")
+        if (reply.Status == "ready")
         {
-            var account = document.Profile;
+            var account = reply.Profile;
             // A reply naming another user is rejected. An expiry needs DurationKnown and must stay
             // within what DateTimeOffset.FromUnixTimeMilliseconds accepts, as
             // ProfilePresentation.Remaining calls it.
@@ -51,10 +51,10 @@ public static class PlayerProfile
                 && (account.SkinTexture is null || Regex.IsMatch(account.SkinTexture, "^[a-f0-9]{32,64}$"))
                 && !string.IsNullOrWhiteSpace(rank.Name) && rank.Name.Length <= 64 && !rank.Name.Any(char.IsControl)
                 && (rank.FormattedName is null || (rank.FormattedName.Length <= 256 && !rank.FormattedName.Any(char.IsControl)))
-                && (rank.ExpiresAt is null || (rank.DurationKnown && rank.ExpiresAt is > 0 and <= 253402300799000))) return document;
+                && (rank.ExpiresAt is null || (rank.DurationKnown && rank.ExpiresAt is > 0 and <= 253402300799000))) return reply;
             throw new InvalidDataException();
         }
         // Statuses other than ready are returned without any check of Profile.
-        return document;
+        return reply;
     }
 }

@@ -32,7 +32,7 @@ public static class SignedUpdates
     }
 
     /// <summary>A Fabric jar's id and version from its fabric.mod.json.</summary>
-    public static (string, string) JarIdentity(string path)
+    public static (string Id, string Version) JarIdentity(string path)
     {
         using var zip = ZipFile.OpenRead(path);
         var entry = zip.GetEntry("fabric.mod.json") ?? throw new InvalidDataException("Fabric mod bilgisi eksik.");

@@ -156,7 +156,7 @@ public sealed partial class MainWindow : Window
         string coreVersion = "Henüz hazırlanmadı";
         try {
             string path = Path.Combine(ClientConfiguration.GameDirectory, "mods", "ValvoRoCore.jar");
-            coreVersion = SignedUpdates.JarIdentity(path).Item2;
+            coreVersion = SignedUpdates.JarIdentity(path).Version;
         } catch (Exception error) when (error is IOException or InvalidDataException) { }
         right.Children.Add(Text("ValvoRo Core · " + coreVersion, 13, "#98AFB7"));
         right.Children.Add(Text("Minecraft · 26.2", 13, "#98AFB7"));
