@@ -54,7 +54,7 @@ public sealed class ContentCatalog(HttpClient? http)
             using var versions = await VersionsAsync(request.Kind, hit!["project_id"]!.GetValue<string>(), token);
             return new JsonArray([.. versions.RootElement.EnumerateArray().Take(1).SelectMany(v => v.GetProperty("dependencies").EnumerateArray())
                 .Where(d => d.GetProperty("dependency_type").GetString() is "required" or "optional" && d.TryGetProperty("project_id", out var p) && p.ValueKind == JsonValueKind.String)
-                .Select(d => (JsonNode)new JsonObject { ["id"] = d.GetProperty("project_id").GetString(), ["optional"] = d.GetProperty("dependency_type").GetString() == "optional" })]);
+                .Select(d => new JsonObject { ["id"] = d.GetProperty("project_id").GetString(), ["optional"] = d.GetProperty("dependency_type").GetString() == "optional" })]);
         }));
         for (int i = 0; i < hits.Count; i++) hits[i]!["dependencies"] = dependencies[i];
         return JsonDocument.Parse(result.ToJsonString());

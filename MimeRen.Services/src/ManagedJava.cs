@@ -35,7 +35,7 @@ public static class ManagedJava
 
     public static JavaPackage Select(string os, Architecture arch)
     {
-        var package = (os, arch) switch
+        return (os, arch) switch
         {
             ("macos", Architecture.Arm64) => new JavaPackage("osx-arm64", "openjdk-25.0.2_macos-aarch64_bin.tar.gz", "7581b0d1752cd5acbf39e286c03f07b6cd6c205b562eb2fe753ff0253cf4c1bf", "jdk-25.0.2.jdk/Contents/Home/bin/java", "jdk-25.0.2.jdk/Contents/Home/lib/server/libjvm.dylib"),
             ("macos", Architecture.X64) => new JavaPackage("osx-x64", "openjdk-25.0.2_macos-x64_bin.tar.gz", "4ec2f4bc47b057fdf9cda07af27fae8f3605e90fa963d4240d63baeb46ede460", "jdk-25.0.2.jdk/Contents/Home/bin/java", "jdk-25.0.2.jdk/Contents/Home/lib/server/libjvm.dylib"),
@@ -43,7 +43,6 @@ public static class ManagedJava
             ("windows", Architecture.X64) => new JavaPackage("win-x64", "openjdk-25.0.2_windows-x64_bin.zip", "74784a0c07258f32d36e9224dd79187c566d831c30d47dc06888d4212087331d", "jdk-25.0.2/bin/java.exe", "jdk-25.0.2/bin/server/jvm.dll"),
             _ => throw new PlatformNotSupportedException("Bu işlemci için Java paketi henüz hazırlanmadı.")
         };
-        return package;
     }
     /// <summary>
     /// Unsupported systems map to "unknown", and Select throws for them, as it does for any

@@ -95,7 +95,7 @@ public static class ModCompatibility
         JsonElement? selected = null;
         try
         {
-            selected = await ModDependencies.LatestAsync(http, "9eGKb6K1", "26.2");
+            selected = await ModDependencies.LatestAsync(http, VoicechatVersions.Project, "26.2");
         }
         catch (Exception e) when (e is HttpRequestException or OperationCanceledException)
         {
@@ -202,7 +202,7 @@ public static class ModCompatibility
                     var actualVersion = version.GetProperty("version_number").GetString()!;
                     if (conflict.ModId == "voicechat")
                     {
-                        if (version.GetProperty("project_id").GetString() != "9eGKb6K1")
+                        if (version.GetProperty("project_id").GetString() != VoicechatVersions.Project)
                             throw new InvalidDataException("Voice Chat projesi eşleşmiyor.");
                         // This uses the same conversion as the expected version above, so both
                         // sides compare in the same form.

@@ -36,8 +36,7 @@ public static class ModDependencies
     /// <summary>One version by id, or null when it is not for that game version.</summary>
     public static async Task<JsonElement?> VersionAsync(HttpClient http, string versionId, string game, CancellationToken token = default)
     {
-        var version = await Get(http, "version/" + Uri.EscapeDataString(versionId), token);
-        return version is { } v && v.GetProperty("game_versions").EnumerateArray().Any(x => x.GetString() == game) ? v : null;
+        return await Get(http, "version/" + Uri.EscapeDataString(versionId), token) is { } v && v.GetProperty("game_versions").EnumerateArray().Any(x => x.GetString() == game) ? v : null;
     }
 
     /// <summary>The version's primary jar, else its first jar.</summary>
