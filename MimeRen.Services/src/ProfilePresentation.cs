@@ -8,7 +8,7 @@ public static class ProfilePresentation
 {
     /// <param name="known">true when duration data was readable; false for the explicit "Süre bilgisi bulunmuyor" state.</param>
     /// <param name="expiry">server expiry in UNIX milliseconds, null for a permanent rank.</param>
-    /// <param name="now">"now"; per-call injectable so the clock is not static ＂tests cannot cross time＂.</param>
+    /// <param name="now">"now"; passed in on each call, so tests can set the time.</param>
     public static string Remaining(bool known, long? expiry, DateTimeOffset now)
     {
         // Checked first, so an unknown duration with a null expiry is never shown as permanent.

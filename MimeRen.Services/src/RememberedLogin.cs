@@ -2,7 +2,7 @@ using MimeRen.Models;
 
 namespace MimeRen.Services;
 
-/// <summary>A remembered password is honoured only by exchanging its refresh token with the server before startup can proceed.</summary>
+/// <summary>A remembered session is honoured only by exchanging its refresh token with the server before startup can proceed.</summary>
 public static class RememberedLogin
 {
     public static async Task<RememberedLoginResult> Restore(
