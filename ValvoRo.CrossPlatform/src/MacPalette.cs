@@ -15,8 +15,8 @@ internal static class MacPalette
         // key.
         var key = hex.ToUpperInvariant();
         // Known accent and background values map to fixed grays; every other colour is converted to gray by its luminance.
-        var white = key is "#59C697" or "#58C69D" ? "#D9DCE2" : key is "#6ACEA1" ? "#EEF0F4" : key is "#081E14" or "#0C2219" ? "#17181B" : key is "#2E725A" ? "#55585F" : key is "#263831" or "#88406152" ? "#70494C53" : key is "#79D3AA" ? "#F0F1F4" : null;
-        if (white != null) return Color.Parse(white);
+        var mapped = key is "#59C697" or "#58C69D" ? "#D9DCE2" : key is "#6ACEA1" ? "#EEF0F4" : key is "#081E14" or "#0C2219" ? "#17181B" : key is "#2E725A" ? "#55585F" : key is "#263831" or "#88406152" ? "#70494C53" : key is "#79D3AA" ? "#F0F1F4" : null;
+        if (mapped != null) return Color.Parse(mapped);
         // Preserve the semantic red used for delete and error states; make every mint/background/chrome colour monochrome.
         if (color.R > color.G * 1.2 && color.R > color.B * 1.2) return color;
         // For example, (100, 200, 150) gives 175, so the result is (175, 175, 177). Alpha is kept

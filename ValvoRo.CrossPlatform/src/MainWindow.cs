@@ -40,7 +40,7 @@ public sealed partial class MainWindow : Window
         // Opening is refused while an overlay held as a Grid is in the overlay layer. The chat
         // overlay itself is added as a Border.
         if (pageOverlays.Children.OfType<Grid>().Any()) return;
-        const string playerPage = "sandbox.minecraft.client/main/images/ErrorY.png";
+        const string peerAvatar = "sandbox.minecraft.client/main/images/ErrorY.png";
         var history = new StackPanel { Spacing = MacDesign ? 10 : 16 };
         var scroll = new ScrollViewer { Content = history, Classes = { "chat" }, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(MacDesign ? 22 : 30, MacDesign ? 27 : 42, MacDesign ? 12 : 16, MacDesign ? 8 : 14) };
         var draft = Input("Mesaj yaz…");
@@ -100,7 +100,7 @@ public sealed partial class MainWindow : Window
             Child = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,40,*,Auto"), VerticalAlignment = VerticalAlignment.Center, Children =
             {
                 close,
-                new Border { [Grid.ColumnProperty] = 1, Width = MacDesign ? 26 : 30, Height = MacDesign ? 26 : 30, CornerRadius = new CornerRadius(999), Background = Brush("#31353B"), ClipToBounds = true, Child = new Rectangle { Width = MacDesign ? 26 : 30, Height = MacDesign ? 26 : 30, Fill = new ImageBrush(ModAssets.Image(playerPage)) { Stretch = Stretch.UniformToFill, AlignmentX = AlignmentX.Left, AlignmentY = AlignmentY.Top}, ClipToBounds = true } },
+                new Border { [Grid.ColumnProperty] = 1, Width = MacDesign ? 26 : 30, Height = MacDesign ? 26 : 30, CornerRadius = new CornerRadius(999), Background = Brush("#31353B"), ClipToBounds = true, Child = new Rectangle { Width = MacDesign ? 26 : 30, Height = MacDesign ? 26 : 30, Fill = new ImageBrush(ModAssets.Image(peerAvatar)) { Stretch = Stretch.UniformToFill, AlignmentX = AlignmentX.Left, AlignmentY = AlignmentY.Top}, ClipToBounds = true } },
                 peerInfo,
                 secured
             } }

@@ -107,7 +107,7 @@ public static class Program
             // and throws here.
             void Navigate(string method, params object[] values)
             {
-                var task = typeof(MainWindow).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(window, values!) as Task;
+                var task = typeof(MainWindow).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(window, values) as Task;
                 task?.GetAwaiter().GetResult();
                 global::Avalonia.Threading.Dispatcher.UIThread.RunJobs();
             }

@@ -19,17 +19,17 @@ public static class ValvoRoControlTheme
     /// <summary>
     /// Each call makes a new brush, so no brush instance is shared between setters or templates.
     /// </summary>
-    private static IBrush Color(string hex) => new SolidColorBrush(MacPalette.Parse(hex));
+    private static IBrush Brush(string hex) => new SolidColorBrush(MacPalette.Parse(hex));
 
     public static void Apply(Avalonia.Application app)
     {
         // The background is the same at rest, on hover and on focus. Only the focused border, set
         // below, marks focus.
         foreach (var key in new[] { "TextControlBackground", "TextControlBackgroundPointerOver", "TextControlBackgroundFocused" })
-            app.Resources[key] = Color("#182328");
+            app.Resources[key] = Brush("#182328");
         foreach (var key in new[] { "TextControlBorderBrush", "TextControlBorderBrushPointerOver" })
-            app.Resources[key] = Color("#304047");
-        app.Resources["TextControlBorderBrushFocused"] = Color("#58A88D");
+            app.Resources[key] = Brush("#304047");
+        app.Resources["TextControlBorderBrushFocused"] = Brush("#58A88D");
         app.Resources["TextControlBorderThemeThicknessFocused"] = new Thickness(1);
         app.Resources["ControlCornerRadius"] = new CornerRadius(9);
         app.Resources["OverlayCornerRadius"] = new CornerRadius(12);
@@ -37,8 +37,8 @@ public static class ValvoRoControlTheme
         // This is stored under typeof(ComboBox) at the end, so it becomes the default theme for
         // every ComboBox.
         var comboBox = new ControlTheme(typeof(ComboBox));
-        comboBox.Setters.Add(new Setter(TemplatedControl.BackgroundProperty, Color("#1C272D")));
-        comboBox.Setters.Add(new Setter(TemplatedControl.ForegroundProperty, Color("#DCE7E7")));
+        comboBox.Setters.Add(new Setter(TemplatedControl.BackgroundProperty, Brush("#1C272D")));
+        comboBox.Setters.Add(new Setter(TemplatedControl.ForegroundProperty, Brush("#DCE7E7")));
         comboBox.Setters.Add(new Setter(TemplatedControl.FontSizeProperty, 13.0));
         comboBox.Setters.Add(new Setter(Layoutable.MinHeightProperty, 40.0));
         comboBox.Setters.Add(new Setter(ComboBox.MaxDropDownHeightProperty, 260.0));
@@ -51,8 +51,8 @@ public static class ValvoRoControlTheme
             var field = new Border
             {
                 Name = "SelectionField",
-                Background = Color("#1C272D"),
-                BorderBrush = Color("#304047"),
+                Background = Brush("#1C272D"),
+                BorderBrush = Brush("#304047"),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(9)
             };
@@ -69,7 +69,7 @@ public static class ValvoRoControlTheme
             var chevron = new global::Avalonia.Controls.Shapes.Path
             {
                 Data = Geometry.Parse("M 2,3 L 7,8 L 12,3"),
-                Stroke = Color("#94ADB4"),
+                Stroke = Brush("#94ADB4"),
                 StrokeThickness = 1.4,
                 Width = 11,
                 Height = 7,
@@ -97,8 +97,8 @@ public static class ValvoRoControlTheme
             var surface = new Border
             {
                 Name = "SelectionSurface",
-                Background = Color("#E618252B"),
-                BorderBrush = Color("#526A706D"),
+                Background = Brush("#E618252B"),
+                BorderBrush = Brush("#526A706D"),
                 BorderThickness = new Thickness(1),
                 CornerRadius = new CornerRadius(12),
                 Padding = new Thickness(5),
@@ -128,8 +128,8 @@ public static class ValvoRoControlTheme
         {
             Setters =
             {
-                new Setter(Border.BackgroundProperty, Color("#243237")),
-                new Setter(Border.BorderBrushProperty, Color("#466057"))
+                new Setter(Border.BackgroundProperty, Brush("#243237")),
+                new Setter(Border.BorderBrushProperty, Brush("#466057"))
             }
         });
         // The whole control fades to half opacity, including the chevron.
@@ -152,8 +152,8 @@ public static class ValvoRoControlTheme
             void Refresh()
             {
                 surface.Background = control.IsSelected
-                    ? Color("#A62B5443")
-                    : hover ? Color("#663F5B56") : Brushes.Transparent;
+                    ? Brush("#A62B5443")
+                    : hover ? Brush("#663F5B56") : Brushes.Transparent;
             }
             surface = new Border
             {
@@ -170,14 +170,14 @@ public static class ValvoRoControlTheme
             return surface;
         })));
         item.Setters.Add(new Setter(TemplatedControl.FontSizeProperty, 13.0));
-        item.Setters.Add(new Setter(TemplatedControl.ForegroundProperty, Color("#CEDDDF")));
+        item.Setters.Add(new Setter(TemplatedControl.ForegroundProperty, Brush("#CEDDDF")));
         item.Children.Add(new Style(static x => x.Nesting().Class(":pointerover").Template().OfType<Border>().Name("ItemSurface"))
         {
-            Setters = { new Setter(Border.BackgroundProperty, Color("#663F5B56")) }
+            Setters = { new Setter(Border.BackgroundProperty, Brush("#663F5B56")) }
         });
         item.Children.Add(new Style(static x => x.Nesting().Class(":selected").Template().OfType<Border>().Name("ItemSurface"))
         {
-            Setters = { new Setter(Border.BackgroundProperty, Color("#A62B5443")) }
+            Setters = { new Setter(Border.BackgroundProperty, Brush("#A62B5443")) }
         });
         app.Resources[typeof(ComboBoxItem)] = item;
     }

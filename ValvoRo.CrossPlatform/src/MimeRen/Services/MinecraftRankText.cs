@@ -46,7 +46,7 @@ public static class MinecraftRankText
             {
                 code = code[1..^1];
                 if (code.StartsWith('#') && Regex.IsMatch(code, "^#[0-9a-fA-F]{6}$")) color = code;
-                else if (Names.TryGetValue(code, out string? colorName)) color = colorName;
+                else if (Names.TryGetValue(code, out string? hex)) color = hex;
                 else if (code == "bold" || code == "b") bold = true;
                 else if (code.StartsWith('/') || code == "reset") { color = "#FFFFFF"; bold = false; }
             }
