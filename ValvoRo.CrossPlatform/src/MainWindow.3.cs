@@ -17,7 +17,6 @@ public sealed partial class MainWindow : Window
     {
         var root = new Grid { ColumnDefinitions = new("*,*"), ColumnSpacing = 12, RowSpacing = 12 };
         Button? previous = null, next = null;
-        int current = 0;
         var controls = new Grid { RowDefinitions = new("Auto,Auto,*,Auto"), RowSpacing = 12 };
         var tabs = Row();
         foreach (var kind in new[] { ("mod", "Modlar"), ("shader", "Shader’lar"), ("resourcepack", "Kaynak paketleri"), ("installed", "Yüklü içerikler") })
@@ -39,9 +38,6 @@ public sealed partial class MainWindow : Window
         next = Button("Sonraki →", () => { contentPage++; Load(); }); pages.Children.Add(next);
         Grid.SetRow(pages, 3); controls.Children.Add(pages);
         Page("Keşfet", "discover", controls);
-        // Captured after the page is built; every async result below is applied only while
-        // generation still equals this value, so a newer render owns the view.
-        current = generation;
 
         // The installed tab lists files on disk, so search and paging are hidden.
         if (contentKind == "installed")
@@ -57,12 +53,12 @@ public sealed partial class MainWindow : Window
                 // Mods are matched as .jar files, shaders and resource packs as .zip.
                 foreach (var item in Directory.EnumerateFiles(folder, kind == "mod" ? "*.jar" : "*.zip"))
                 {
-                    var row2 = Row();
-                    row2.Children.Add(Text(Path.GetFileName(item), 13, "#E4ECEE")); row2.Children.Add(Text(kind, 11, "#98AFB7"));
-                    row2.Children.Add(Button("Klasörü aç", OpenGameFolder));
-                    var bounds = Card(row2);
-                    Grid.SetRow(bounds, row++);
-                    root.RowDefinitions.Add(new(GridLength.Auto)); root.Children.Add(bounds);
+                    var fileRow = Row();
+                    fileRow.Children.Add(Text(Path.GetFileName(item), 13, "#E4ECEE")); fileRow.Children.Add(Text(kind, 11, "#98AFB7"));
+                    fileRow.Children.Add(Button("Klasörü aç", OpenGameFolder));
+                    var card = Card(fileRow);
+                    Grid.SetRow(card, row++);
+                    root.RowDefinitions.Add(new(GridLength.Auto)); root.Children.Add(card);
                 }
             }
             // No files in any folder leaves row at 0, which shows the empty message.
@@ -152,9 +148,9 @@ public sealed partial class MainWindow : Window
         {
             // Keeps the previous pick, clamped into the new list: with 5 selected and 3 versions
             // available it becomes 2; -1 starts from 0.
-            int selected = Math.Max(0, versions.SelectedIndex);
+            int previousPick = Math.Max(0, versions.SelectedIndex);
             versions.ItemsSource = available.Select(result => catalog.FormatVersionName(result, id!)).ToArray();
-            versions.SelectedIndex = available.Length == 0 ? -1 : Math.Min(selected, available.Length - 1);
+            versions.SelectedIndex = available.Length == 0 ? -1 : Math.Min(previousPick, available.Length - 1);
             versions.IsEnabled = available.Length > 0;
             if (available.Length == 0) hint.Text = "Bu sürüm için uygun sonuç bulunamadı.";
             // Remove is never offered for the "world" kind, even when a version is installed.
@@ -166,9 +162,9 @@ public sealed partial class MainWindow : Window
             foreach (var dependency in hit.GetProperty("dependencies").EnumerateArray()) {
                 var row = Row(); string dependencyId = dependency.GetProperty("id").GetString()!; var required = !dependency.GetProperty("optional").GetBoolean();
                 row.Children.Add(Text((required ? "Zorunlu · " : "İsteğe bağlı · ") + dependencyId, 12));
-                var install = Button(required ? "Yükle" : "Ekle", async () => {
+                var installDependency = Button(required ? "Yükle" : "Ekle", async () => {
                     await catalog.InstallRequiredDependencyAsync(dependencyId, lifetime.Token);
-                }); row.Children.Add(install); panel.Children.Add(row); }
+                }); row.Children.Add(installDependency); panel.Children.Add(row); }
             dependencies.Content = panel; };
         Safe(async () => {
             var result = await catalog.VersionsAsync(kind, id!, lifetime.Token);
@@ -217,7 +213,7 @@ public sealed partial class MainWindow : Window
         var filterLine = new Grid { ColumnDefinitions = new("*,Auto") };
         var filters = Row(); foreach (var item in new[] { ("all", "Tümü"), ("online", "Çevrim içi"), ("requests", "İstekler"), ("unread", "Okunmamış") }) { var filter=item.Item1; var b = Button(item.Item2, () => { friendFilter = filter; RenderFriends(); }); b.Classes.Add("quiet"); filters.Children.Add(b); }
         filterLine.Children.Add(filters);
-        var modes = Row(); var mode1 = Button("Kartlar", () => { friendMode="cards"; RenderFriends(); }); var mode2=Button("Liste", () => { friendMode="list"; RenderFriends(); }); modes.Children.Add(mode1); modes.Children.Add(mode2); Grid.SetColumn(modes,1); filterLine.Children.Add(modes);
+        var modes = Row(); var cardsButton = Button("Kartlar", () => { friendMode="cards"; RenderFriends(); }); var listButton=Button("Liste", () => { friendMode="list"; RenderFriends(); }); modes.Children.Add(cardsButton); modes.Children.Add(listButton); Grid.SetColumn(modes,1); filterLine.Children.Add(modes);
         Grid.SetRow(filterLine, 1); layout.Children.Add(filterLine);
         Grid.SetRow(area, 2); layout.Children.Add(area);
         Page("Arkadaşlar", "friends", layout);

@@ -119,11 +119,11 @@ public sealed partial class MainWindow : Window
                 try
                 {
                     // Only the changed key is sent, not the whole set.
-                    var values = new Dictionary<string, bool> { [key] = toggle.IsChecked == true };
+                    var changes = new Dictionary<string, bool> { [key] = toggle.IsChecked == true };
                     // One switch drives two server keys: turning it on sends notifications=true
                     // and joins=true together.
-                    if (key == "notifications") values["joins"] = toggle.IsChecked == true;
-                    await chat.SaveFriendSettings(values);
+                    if (key == "notifications") changes["joins"] = toggle.IsChecked == true;
+                    await chat.SaveFriendSettings(changes);
                     message.Text = "Ayar kaydedildi.";
                     refreshFriendSettings?.Invoke();
                     FriendSettings();
@@ -221,8 +221,7 @@ public sealed partial class MainWindow : Window
             "settings" => "M3 6 L21 6 M3 12 L21 12 M3 18 L21 18 M8 3 L8 9 M16 9 L16 15 M10 15 L10 21",
             _ => "M3 4 L6 4 L9 17 L19 17 L22 8 L7 8 M10 21 L10 22 M18 21 L18 22"
         };
-        Control icon = new Avalonia.Controls.Shapes.Path { Data = Geometry.Parse(data), Stroke = Brush("#91ABA9"), StrokeThickness = 1.6, Width = 17, Height = 17, Stretch = Stretch.Uniform };
-        return icon;
+        return new Avalonia.Controls.Shapes.Path { Data = Geometry.Parse(data), Stroke = Brush("#91ABA9"), StrokeThickness = 1.6, Width = 17, Height = 17, Stretch = Stretch.Uniform };
     }
     /// <summary>
     /// Text over the given number of lines is cut off with a character ellipsis.

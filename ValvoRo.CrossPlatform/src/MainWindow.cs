@@ -241,7 +241,7 @@ public sealed partial class MainWindow : Window
     private bool contentBusy;
     private LauncherSettings settings = LauncherSettings.Load();
     private readonly Dictionary<string, Button> navigation = new();
-    private readonly ContentCatalog catalog = new((HttpClient?)null);
+    private readonly ContentCatalog catalog = new(null);
     private Button? homePlay;
     private Border? homeProgress;
     private TextBlock? homeProgressDetail;
@@ -351,7 +351,7 @@ public sealed partial class MainWindow : Window
             accountHead.Width = accountHead.Height = 28;
         }
         workspaceHeader.Children.Add(profileButton);
-        var version = Text("0.3.1", 11, "#71878D");
+        var version = Text(MacLauncherUpdates.Version, 11, "#71878D");
         version.VerticalAlignment = VerticalAlignment.Center;
         var versionRow = Row();
         versionRow.Children.Add(version);
