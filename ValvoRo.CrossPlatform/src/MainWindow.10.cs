@@ -6,18 +6,13 @@ public sealed partial class MainWindow
 {
     private sealed partial class ChatOverlay
     {
-        // This half names the overlay's owner, activity check and send-state update its own way.
-        private global::ValvoRo.CrossPlatform.MainWindow window => owner;
-        private bool IsCurrent() => IsActive();
-        private void UpdateSendState() => UpdateSendEnabled();
-
         /// <summary>
         /// Reentrant calls while a load is in flight are dropped, not queued; a second "older"
         /// click during a load does nothing.
         /// </summary>
         internal async global::System.Threading.Tasks.Task LoadHistory(global::System.Nullable<long> before = null)
         {
-            if (loading || !IsCurrent())
+            if (loading || !IsActive())
             {
                 return;
             }
@@ -32,7 +27,7 @@ public sealed partial class MainWindow
                 // messages.
                 bool bottom = firstLoad || extent - scroll.Viewport.Height - offset.Y < 40.0;
                 global::MimeRen.Services.ChatClient.Message[] messages;
-                if (window.chat == null)
+                if (owner.chat == null)
                 {
                     // Without a chat service, fixed sample messages alternate sender between the
                     // peer and "Atlas" so the layout can still be shown.
@@ -49,12 +44,12 @@ public sealed partial class MainWindow
                 }
                 else
                 {
-                    messages = await window.chat.History(peer, before, window.lifetime.Token);
+                    messages = await owner.chat.History(peer, before, owner.lifetime.Token);
                 }
 
                 // The thread may have been closed or switched during the await; rendering then
                 // would write into another conversation's view.
-                if (!IsCurrent())
+                if (!IsActive())
                 {
                     return;
                 }
@@ -72,7 +67,7 @@ public sealed partial class MainWindow
                     older.IsVisible = false;
                 }
 
-                global::ValvoRo.CrossPlatform.MainWindow.RenderChatMessages(history, loaded, window.session?.Username ?? "Atlas");
+                global::ValvoRo.CrossPlatform.MainWindow.RenderChatMessages(history, loaded, owner.session?.Username ?? "Atlas");
                 if (loaded.Count > 0 && older.IsVisible)
                 {
                     // The "older" button is re-added at the top because rendering rebuilds the
@@ -94,7 +89,7 @@ public sealed partial class MainWindow
                 // the offset becomes 600 and the same message stays in view.
                 global::Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                 {
-                    if (!IsCurrent())
+                    if (!IsActive())
                     {
                         return;
                     }
@@ -109,16 +104,16 @@ public sealed partial class MainWindow
                     }
                 }, global::Avalonia.Threading.DispatcherPriority.Loaded);
                 firstLoad = false;
-                global::MimeRen.Services.ChatClient.Conversation conversation = ((window.chat != null) ? window.chat.Conversations.FirstOrDefault((global::MimeRen.Services.ChatClient.Conversation c) => c.Name.Equals(peer, global::System.StringComparison.OrdinalIgnoreCase)) : null);
+                global::MimeRen.Services.ChatClient.Conversation conversation = ((owner.chat != null) ? owner.chat.Conversations.FirstOrDefault((global::MimeRen.Services.ChatClient.Conversation c) => c.Name.Equals(peer, global::System.StringComparison.OrdinalIgnoreCase)) : null);
                 // Read marks are only sent while the window is active and the server reports
                 // unread messages, so a background refresh does not clear them.
-                if (conversation == null || loaded.Count <= 0 || conversation.Unread <= 0 || !window.IsActive)
+                if (conversation == null || loaded.Count <= 0 || conversation.Unread <= 0 || !owner.IsActive)
                 {
                     return;
                 }
 
                 // The highest loaded Id marks everything up to it as read.
-                await window.chat.MarkRead(conversation.Peer, loaded.Max((global::MimeRen.Services.ChatClient.Message m) => m.Id), window.lifetime.Token);
+                await owner.chat.MarkRead(conversation.Peer, loaded.Max((global::MimeRen.Services.ChatClient.Message m) => m.Id), owner.lifetime.Token);
             }
             finally
             {
@@ -128,7 +123,7 @@ public sealed partial class MainWindow
 
         internal async global::System.Threading.Tasks.Task SendMessage()
         {
-            if (sending || window.chat == null || !IsCurrent())
+            if (sending || owner.chat == null || !IsActive())
             {
                 return;
             }
@@ -148,18 +143,18 @@ public sealed partial class MainWindow
 
             lastSentText = text;
             sending = true;
-            UpdateSendState();
+            UpdateSendEnabled();
             error.IsVisible = false;
             try
             {
-                await window.chat.Send(peer, text, requestId, window.lifetime.Token);
-                if (!IsCurrent())
+                await owner.chat.Send(peer, text, requestId, owner.lifetime.Token);
+                if (!IsActive())
                 {
                     return;
                 }
 
                 draft.Text = "";
-                window.chat.SaveDraft(peer, "");
+                owner.chat.SaveDraft(peer, "");
                 // Cleared on success so sending the same text again later gets a fresh request id.
                 lastSentText = null;
                 await LoadHistory();
@@ -169,7 +164,7 @@ public sealed partial class MainWindow
             {
                 // Errors from a thread that is no longer shown are swallowed rather than shown on
                 // another conversation.
-                if (IsCurrent())
+                if (IsActive())
                 {
                     error.Text = ex.Message;
                     error.IsVisible = true;
@@ -178,7 +173,7 @@ public sealed partial class MainWindow
             finally
             {
                 sending = false;
-                UpdateSendState();
+                UpdateSendEnabled();
             }
         }
     }
