@@ -30,8 +30,8 @@ public sealed partial class MainWindow : Window
         chatOverlayOpen = true;
         selected = "chat";
         body.IsEnabled = false;
-        // Captured once at open and passed to Open on every refresh, while the generation field is
-        // read again on each call, so the two can differ after a later Generation().
+        // Captured once at open and passed to RefreshOpenChat on every refresh, while the generation field is
+        // read again on each call, so the two can differ after a later BumpGeneration().
         var chatGeneration = generation;
         var overlay = new Grid { Name = "ChatOverlay", Background = Brush("#99070D10") };
         pageOverlays.Children.Add(overlay);
@@ -144,11 +144,11 @@ public sealed partial class MainWindow : Window
         {
             var menu = new ContextMenu();
             // Bumps the generation before reloading.
-            menu.Items.Add(new MenuItem { Header = "Mesajları yenile", Command = new AsyncCommand(() => { Generation(); return Selected(); }) });
+            menu.Items.Add(new MenuItem { Header = "Mesajları yenile", Command = new AsyncCommand(() => { BumpGeneration(); return ShowSelectedPage(); }) });
             // Built on each click, so the open or close item follows the current state of
             // closedFor.
             if (closedFor.Contains(peer)) menu.Items.Add(new MenuItem { Header = "Sohbeti aç", Command = new AsyncCommand(() => Reopen(peer)) });
-            else menu.Items.Add(new MenuItem { Header = "Sohbeti kapat", Command = new AsyncCommand(() => Close(peer), AsyncKey.Close) });
+            else menu.Items.Add(new MenuItem { Header = "Sohbeti kapat", Command = new AsyncCommand(() => CloseConversation(peer), AsyncKey.Close) });
             menu.Open(options);
         };
         window.Children.Add(new Border { Child = head, BorderBrush = Brush("#24343B"), BorderThickness = new(0, 0, 0, 1) });
@@ -180,19 +180,17 @@ public sealed partial class MainWindow : Window
         Grid.SetColumn(send, 1); composer.Children.Add(send);
         var composerFrame = new Border { Name = "ChatComposer", Child = composer, Margin = MacDesign ? new(16, 6, 16, 14) : new(20, 8, 20, 16), ClipToBounds = true, Background = Brush("#17242B"), BorderBrush = Brush("#30434B"), BorderThickness = new(1), CornerRadius = new(12) };
         Grid.SetRow(composerFrame, 3); window.Children.Add(composerFrame);
-        // These locals are shared by every closure this method creates; requestId is made once per
-        // opened chat.
-        List<ChatClient.Message> loaded = new(); var loading = false; var sending = false; var firstLoad = true; var requestId = Guid.NewGuid().ToString("N"); string? lastSentText = null; var lastTyping = DateTimeOffset.MinValue; Button? older = null;
-        older = Button("Önceki mesajları yükle", Older);
+        var older = Button("Önceki mesajları yükle", Older);
         older.FontSize = 11;
         older.HorizontalAlignment = HorizontalAlignment.Center;
         older.Classes.Add("quiet");
         older.IsEnabled = chat is not null;
-        // The chat's state is one ChatOverlay, made from the locals above; the names this method
-        // calls (Older, Say, ChatBack, Open, Render) forward to it.
-        var thread = chatThread = new ChatOverlay { owner = this, chatGeneration = chatGeneration, overlay = overlay, peer = peer, options = options, send = send, draft = draft, error = error, scroll = scroll, history = messages, older = older, loaded = loaded, loading = loading, sending = sending, firstLoad = firstLoad, requestId = requestId, lastSentText = lastSentText, lastTyping = lastTyping };
+        // The chat's state is one ChatOverlay, made from the controls above, with a request id made
+        // once per opened chat; the names this method calls (Older, Say, ChatBack, RefreshOpenChat,
+        // RenderChatHistory) forward to it.
+        var thread = chatThread = new ChatOverlay { owner = this, chatGeneration = chatGeneration, overlay = overlay, peer = peer, options = options, send = send, draft = draft, error = error, scroll = scroll, history = messages, older = older, loaded = new(), firstLoad = true, requestId = Guid.NewGuid().ToString("N"), lastTyping = DateTimeOffset.MinValue };
         // Draws the empty history before the first load.
-        Render();
+        RenderChatHistory();
         draft.TextChanged += delegate(object? sender, Avalonia.Controls.TextChangedEventArgs e)
         {
             if (chat is null || draft.Text is not { Length: > 0 } text) return;
@@ -208,7 +206,7 @@ public sealed partial class MainWindow : Window
         BindChatKeyboard(draft, Say);
         overlay.KeyDown += delegate(object? sender, Avalonia.Input.KeyEventArgs e) { if (e.Key == Avalonia.Input.Key.Escape) { e.Handled = true; ChatBack(); } };
         // Stored so the chat can be reloaded later.
-        refreshChat = async () => await Open(generation, peer, chatGeneration);
+        refreshChat = async () => await RefreshOpenChat(generation, peer, chatGeneration);
         await refreshChat();
         // Focus waits until the first load has finished.
         draft.Focus();
@@ -231,11 +229,11 @@ public sealed partial class MainWindow : Window
     /// The history load behind every refresh. A refresh made for an earlier opening (the generation
     /// has moved on since) or for another friend loads nothing.
     /// </summary>
-    private Task Open(int now, string peer, int opened) => now == opened && chatThread is { } thread && Same(thread.peer, peer) ? thread.Refresh() : Task.CompletedTask;
+    private Task RefreshOpenChat(int now, string peer, int opened) => now == opened && chatThread is { } thread && Same(thread.peer, peer) ? thread.Refresh() : Task.CompletedTask;
     /// <summary>
     /// Draws the messages loaded so far.
     /// </summary>
-    private void Render() { if (chatThread is { } thread) RenderChatMessages(thread.history, thread.loaded, session?.Username ?? "Atlas"); }
+    private void RenderChatHistory() { if (chatThread is { } thread) RenderChatMessages(thread.history, thread.loaded, session?.Username ?? "Atlas"); }
     /// <summary>
     /// Names match ordinally, ignoring case, as the chat overlay matches its peer.
     /// </summary>
@@ -249,11 +247,11 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Bumping the generation makes every pending load of the page on screen stale.
     /// </summary>
-    private void Generation() => generation++;
+    private void BumpGeneration() => generation++;
     /// <summary>
     /// Shows the selected page again; a chat opens anew for the same friend.
     /// </summary>
-    private async Task Selected()
+    private async Task ShowSelectedPage()
     {
         switch (selected)
         {
@@ -270,7 +268,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Closes the conversation here and goes back to the friends list.
     /// </summary>
-    private Task Close(string peer)
+    private Task CloseConversation(string peer)
     {
         closedFor.Add(peer);
         ChatBack();

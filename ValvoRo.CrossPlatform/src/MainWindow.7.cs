@@ -114,12 +114,12 @@ public sealed partial class MainWindow : Window
     // Only the non-Mac layouts are wrapped in a scroller. The Mac page takes the window's height,
     // which the sizing handler above relies on.
     Page("", "home", MacDesign ? page : new ScrollViewer { Content = page });
-        refreshChat = ChatAsync;
+        refreshChat = RefreshFriendsCard;
         // Preview fills six sample cards with alternating titles instead of loading news.
         if (Program.Preview) for (int i = 0; i < 6; i++) AddNews(i % 2 == 0 ? "ValvoRo Client yayında!" : "ValvoRo Lobi Güncellemesi", "Oyunun, arkadaşların ve bir sonraki maceran. Bu temsili uzun metin, gerçek haberlerde olduğu gibi üç satırla sınırlanır; haber kartlarının boyutları eşit kalır.", null, null, i);
         else Safe(LoadNews);
 
-        // The news cards and their loader are .12's, drawn into this page's grid.
+        // The news cards and their loader are AddHomeNews and LoadHomeNews, drawn into this page's grid.
         void AddNews(string title, string summary, Avalonia.Media.Imaging.Bitmap? cover, string? url, int i) => AddHomeNews(newsGrid, title, summary, cover, url, i);
         Task LoadNews() => LoadHomeNews(newsGrid);
         // Fills the friends card: online and in-client friends first, the sample friends in
@@ -142,7 +142,7 @@ public sealed partial class MainWindow : Window
             }
             if (source.Length == 0) friends.Children.Add(Text(chat?.Friends is null ? chat?.Status ?? "Arkadaşlar yükleniyor…" : "Henüz arkadaş yok.", 11, "#98AFB7"));
         }
-        Task ChatAsync() { RenderFriends(); return Task.CompletedTask; }
+        Task RefreshFriendsCard() { RenderFriends(); return Task.CompletedTask; }
     }
 
     void Updates() {
@@ -172,7 +172,7 @@ public sealed partial class MainWindow : Window
 		}
         Safe(LoadUpdates);
 
-        // The release cards are .12's: preview draws one, LoadChangelog the server's.
+        // The release cards are ReleaseCard's: preview draws one, LoadChangelog the server's.
         void release(string version, string title, string content, int index) => list.Children.Add(ReleaseCard(version, title, content, index));
         Task LoadUpdates() => LoadChangelog(list, count, latest);
     }
