@@ -21,9 +21,9 @@ public sealed partial class MainWindow : Window
 {
     private sealed partial class Handlers
     {
-        internal void SuppressWheel(object a, Avalonia.Input.PointerWheelEventArgs e)
+        internal void SuppressWheel(object? sender, Avalonia.Input.PointerWheelEventArgs e)
         {
-            ((Avalonia.Interactivity.RoutedEventArgs)e).Handled = true;
+            e.Handled = true;
         }
 
         internal bool IsOnlineOrInClient(MimeRen.Services.ChatClient.FriendPresence f)
@@ -55,26 +55,25 @@ public sealed partial class MainWindow : Window
         {
             // Each row gets its own handler object that holds its action, so rows do not share
             // state.
-            MainWindow.MenuRowHandler a = new MainWindow.MenuRowHandler();
-            a.menu = this;
-            a.action = action;
-            Avalonia.Controls.MenuItem c = new Avalonia.Controls.MenuItem();
-            ((Avalonia.Controls.Primitives.HeaderedSelectingItemsControl)c).Header = (object)label;
-            ((Avalonia.Controls.Primitives.TemplatedControl)c).Padding = new Avalonia.Thickness(12d, 10d);
-            Avalonia.Controls.MenuItem b = c;
-            b.Click += new System.EventHandler<Avalonia.Interactivity.RoutedEventArgs>(a.OnClick);
-            rows.Add((Avalonia.Controls.Control)b);
+            MainWindow.MenuRowHandler handler = new MainWindow.MenuRowHandler();
+            handler.menu = this;
+            handler.action = action;
+            Avalonia.Controls.MenuItem item = new Avalonia.Controls.MenuItem();
+            item.Header = label;
+            item.Padding = new Avalonia.Thickness(12d, 10d);
+            item.Click += handler.OnClick;
+            rows.Add(item);
         }
 
         internal void OnLogout()
         {
             // Both menu entries run the same Logout through Safe.
-            owner.Safe(new System.Func<System.Threading.Tasks.Task>(owner.Logout));
+            owner.Safe(owner.Logout);
         }
 
         internal void OnSignOut()
         {
-            owner.Safe(new System.Func<System.Threading.Tasks.Task>(owner.Logout));
+            owner.Safe(owner.Logout);
         }
     }
 
@@ -82,7 +81,7 @@ public sealed partial class MainWindow : Window
     {
         public System.Action action;
         public MainWindow.AccountMenuRows menu;
-        internal void OnClick(object a, Avalonia.Interactivity.RoutedEventArgs b)
+        internal void OnClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
             // A failing action is reported as a notice instead of propagating out of the click
             // handler.
@@ -90,9 +89,9 @@ public sealed partial class MainWindow : Window
             {
                 action.Invoke();
             }
-            catch (System.Exception c)
+            catch (System.Exception error)
             {
-                menu.owner.Notice(c.Message);
+                menu.owner.Notice(error.Message);
             }
         }
     }
@@ -113,7 +112,7 @@ public sealed partial class MainWindow : Window
         {
             // Empty number boxes fall back to 4096 MB and 1280 × 720, and an indeterminate
             // checkbox counts as off. The decimal-to-int casts drop any fraction.
-            owner.settings = owner.settings with { MemoryMb = (int)memory.Value.GetValueOrDefault(new decimal(4096)), Width = (int)width.Value.GetValueOrDefault(new decimal(1280)), Height = (int)height.Value.GetValueOrDefault(new decimal(720)), Fullscreen = ((Avalonia.Controls.Primitives.ToggleButton)full).IsChecked.GetValueOrDefault(), ReducedMotion = ((Avalonia.Controls.Primitives.ToggleButton)motion).IsChecked.GetValueOrDefault() };
+            owner.settings = owner.settings with { MemoryMb = (int)memory.Value.GetValueOrDefault(4096m), Width = (int)width.Value.GetValueOrDefault(1280m), Height = (int)height.Value.GetValueOrDefault(720m), Fullscreen = full.IsChecked.GetValueOrDefault(), ReducedMotion = motion.IsChecked.GetValueOrDefault() };
             owner.settings.Save();
             // The memory field is refreshed from the saved record, so it shows the value that was
             // actually stored.
@@ -122,104 +121,98 @@ public sealed partial class MainWindow : Window
             owner.Notice("Ayarlar kaydedildi. Oyun ayarları sonraki açılışta uygulanır.");
         }
 
-        internal Avalonia.Controls.Border ChoiceCard(string title, string summary, System.ValueTuple<string, string, bool, System.Action>[] choices)
+        internal Avalonia.Controls.Border ChoiceCard(string title, string summary, (string Title, string Summary, bool Selected, System.Action Apply)[] choices)
         {
-            Avalonia.Controls.StackPanel a = MainWindow.Stack();
-            a.Spacing = 9d;
-            ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)a).Children).Add((Avalonia.Controls.Control)MainWindow.Text(title, 15, "#F0F4F5"));
-            ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)a).Children).Add((Avalonia.Controls.Control)MainWindow.Text(summary, 12, "#98AFB7"));
-            System.ValueTuple<string, string, bool, System.Action>[] b = choices;
-            for (int c = 0; c < b.Length; c++)
+            Avalonia.Controls.StackPanel panel = MainWindow.Stack();
+            panel.Spacing = 9d;
+            panel.Children.Add(MainWindow.Text(title, 15, "#F0F4F5"));
+            panel.Children.Add(MainWindow.Text(summary, 12, "#98AFB7"));
+            for (int index = 0; index < choices.Length; index++)
             {
-                MainWindow.ChoiceHandler e = new MainWindow.ChoiceHandler();
-                e.page = this;
-                e.choice = b[c];
-                MainWindow.ChoiceHandler i = e;
+                MainWindow.ChoiceHandler handler = new MainWindow.ChoiceHandler();
+                handler.page = this;
+                handler.choice = choices[index];
                 // The card title is the radio group name, so choices inside one card exclude each
                 // other. Two cards with the same title would share one group.
-                Avalonia.Controls.RadioButton m = new Avalonia.Controls.RadioButton() { GroupName = title };
-                ((Avalonia.Controls.Primitives.ToggleButton)m).IsChecked = new System.Nullable<bool>(e.choice.Item3);
-                i.row = m;
-                Avalonia.Controls.StackPanel f = MainWindow.Stack();
-                f.Spacing = 4d;
-                ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)f).Children).Add((Avalonia.Controls.Control)MainWindow.Text(e.choice.Item1, 13, "#E6EEEB"));
-                ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)f).Children).Add((Avalonia.Controls.Control)MainWindow.Text(e.choice.Item2, 11, "#98AFB7"));
-                ((Avalonia.Controls.ContentControl)e.row).Content = (object)f;
-                Avalonia.Controls.Border n = new Avalonia.Controls.Border();
-                ((Avalonia.Controls.Decorator)n).Child = (Avalonia.Controls.Control)e.row;
-                ((Avalonia.Controls.Decorator)n).Padding = new Avalonia.Thickness(14d);
-                n.CornerRadius = new Avalonia.CornerRadius(10d);
-                n.BorderThickness = new Avalonia.Thickness(1d);
+                Avalonia.Controls.RadioButton radio = new Avalonia.Controls.RadioButton() { GroupName = title };
+                radio.IsChecked = handler.choice.Selected;
+                handler.row = radio;
+                Avalonia.Controls.StackPanel text = MainWindow.Stack();
+                text.Spacing = 4d;
+                text.Children.Add(MainWindow.Text(handler.choice.Title, 13, "#E6EEEB"));
+                text.Children.Add(MainWindow.Text(handler.choice.Summary, 11, "#98AFB7"));
+                handler.row.Content = text;
+                Avalonia.Controls.Border border = new Avalonia.Controls.Border();
+                border.Child = handler.row;
+                border.Padding = new Avalonia.Thickness(14d);
+                border.CornerRadius = new Avalonia.CornerRadius(10d);
+                border.BorderThickness = new Avalonia.Thickness(1d);
                 // The green highlight marks the choice that was current when the card was built.
-                n.BorderBrush = MainWindow.Brush(e.choice.Item3 ? "#59C697" : "#304149");
-                n.Background = MainWindow.Brush(e.choice.Item3 ? "#1B3029" : "#1C262B");
-                Avalonia.Controls.Border h = n;
-                ((Avalonia.Controls.Primitives.ToggleButton)e.row).IsCheckedChanged += new System.EventHandler<Avalonia.Interactivity.RoutedEventArgs>(e.OnCheckedChanged);
-                ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)a).Children).Add((Avalonia.Controls.Control)h);
+                border.BorderBrush = MainWindow.Brush(handler.choice.Selected ? "#59C697" : "#304149");
+                border.Background = MainWindow.Brush(handler.choice.Selected ? "#1B3029" : "#1C262B");
+                handler.row.IsCheckedChanged += handler.OnCheckedChanged;
+                panel.Children.Add(border);
             }
-            return MainWindow.Card(a);
+            return MainWindow.Card(panel);
         }
 
         internal void ShowSection(string section)
         {
             activeSection = section;
-            Avalonia.Controls.TextBlock a;
+            Avalonia.Controls.TextBlock heading;
             // These controls are created once and reused across section switches. Each is detached
             // from whatever panel holds it before the content is cleared, because Avalonia refuses
             // to add a control that still has a parent.
-            foreach (Avalonia.Controls.Control e in new Avalonia.Controls.Control[] { memory, width, height, full, motion })
+            foreach (Avalonia.Controls.Control control in new Avalonia.Controls.Control[] { memory, width, height, full, motion })
             {
-                Avalonia.Controls.Panel f = ((object)((Avalonia.StyledElement)e).Parent) as Avalonia.Controls.Panel;
-                if ((object)f != null)
+                Avalonia.Controls.Panel parent = control.Parent as Avalonia.Controls.Panel;
+                if (parent != null)
                 {
-                    ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)f.Children).Remove(e);
+                    parent.Children.Remove(control);
                 }
             }
 
-            ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)content).Children).Clear();
-            foreach (System.Collections.Generic.KeyValuePair<string, Avalonia.Controls.Button> m in buttons)
+            content.Children.Clear();
+            foreach ((string name, Avalonia.Controls.Button button) in buttons)
             {
-                string i;
-                Avalonia.Controls.Button n;
-                m.Deconstruct(out i, out n);
-                ((Avalonia.StyledElement)n).Classes.Set("active", i == section);
+                button.Classes.Set("active", name == section);
             }
 
             // Any section name other than the two handled below gets the game-files card.
-            a = MainWindow.Text(section.ToUpperInvariant(), 10, "#65D3A4");
-            ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)content).Children).Add((Avalonia.Controls.Control)a);
+            heading = MainWindow.Text(section.ToUpperInvariant(), 10, "#65D3A4");
+            content.Children.Add(heading);
             if (section == "Oyun açılışı")
             {
-                ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)content).Children).Add((Avalonia.Controls.Control)ChoiceCard("Oyun Başladığında Launcher Görünürlüğü", "Oyun başladıktan sonra launcher’ın alacağı davranışı seç.", new System.ValueTuple<string, string, bool, System.Action>[] { new System.ValueTuple<string, string, bool, System.Action>("Açık Kalsın", "Launcher oyun sırasında arka planda açık kalır.", !owner.settings.HideOnLaunch, new System.Action(() => { owner.settings = owner.settings with { HideOnLaunch = false }; })), new System.ValueTuple<string, string, bool, System.Action>("Gizle", "Oyun başlayınca launcher küçültülür; Dock’tan yeniden açılabilir.", owner.settings.HideOnLaunch, new System.Action(() => { owner.settings = owner.settings with { HideOnLaunch = true }; })) }));
-                ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)content).Children).Add((Avalonia.Controls.Control)ChoiceCard("ValvoRo Sunucu Bağlantısı", "Minecraft açıldığında nereye gideceğini seç.", new System.ValueTuple<string, string, bool, System.Action>[] { new System.ValueTuple<string, string, bool, System.Action>("ValvoRo’a Otomatik Bağlan", "ValvoRo Minecraft sunucusuna otomatik bağlan.", owner.settings.AutoConnect, new System.Action(() => { owner.settings = owner.settings with { AutoConnect = true }; })), new System.ValueTuple<string, string, bool, System.Action>("Ana Menüde Aç", "Sunucuya bağlanmadan Minecraft ana menüsünü göster.", !owner.settings.AutoConnect, new System.Action(() => { owner.settings = owner.settings with { AutoConnect = false }; })) }));
+                content.Children.Add(ChoiceCard("Oyun Başladığında Launcher Görünürlüğü", "Oyun başladıktan sonra launcher’ın alacağı davranışı seç.", new (string, string, bool, System.Action)[] { ("Açık Kalsın", "Launcher oyun sırasında arka planda açık kalır.", !owner.settings.HideOnLaunch, () => { owner.settings = owner.settings with { HideOnLaunch = false }; }), ("Gizle", "Oyun başlayınca launcher küçültülür; Dock’tan yeniden açılabilir.", owner.settings.HideOnLaunch, () => { owner.settings = owner.settings with { HideOnLaunch = true }; }) }));
+                content.Children.Add(ChoiceCard("ValvoRo Sunucu Bağlantısı", "Minecraft açıldığında nereye gideceğini seç.", new (string, string, bool, System.Action)[] { ("ValvoRo’a Otomatik Bağlan", "ValvoRo Minecraft sunucusuna otomatik bağlan.", owner.settings.AutoConnect, () => { owner.settings = owner.settings with { AutoConnect = true }; }), ("Ana Menüde Aç", "Sunucuya bağlanmadan Minecraft ana menüsünü göster.", !owner.settings.AutoConnect, () => { owner.settings = owner.settings with { AutoConnect = false }; }) }));
             }
             else if (section == "Performans ve görüntü")
             {
-                Avalonia.Controls.StackPanel v = MainWindow.Stack();
-                ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)v).Children).Add((Avalonia.Controls.Control)MainWindow.Text("Minecraft Belleği", 15, "#F0F4F5"));
-                ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)v).Children).Add((Avalonia.Controls.Control)MainWindow.Text("Oyuna ayrılacak bellek miktarı · MB", 12, "#98AFB7"));
-                ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)v).Children).Add((Avalonia.Controls.Control)memory);
-                ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)content).Children).Add((Avalonia.Controls.Control)MainWindow.Card(v));
-                Avalonia.Controls.StackPanel w = MainWindow.Stack();
-                ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)w).Children).Add((Avalonia.Controls.Control)MainWindow.Text("Ekran ve Çözünürlük", 15, "#F0F4F5"));
-                Avalonia.Controls.StackPanel x = MainWindow.Row();
-                ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)x).Children).Add((Avalonia.Controls.Control)width);
-                ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)x).Children).Add((Avalonia.Controls.Control)MainWindow.Text("×", 13, "#98AFB7"));
-                ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)x).Children).Add((Avalonia.Controls.Control)height);
-                ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)w).Children).Add((Avalonia.Controls.Control)x);
-                ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)w).Children).Add((Avalonia.Controls.Control)full);
-                ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)w).Children).Add((Avalonia.Controls.Control)motion);
-                ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)w).Children).Add((Avalonia.Controls.Control)owner.Button("Değişiklikleri kaydet", new System.Action(SaveDisplaySettings)));
-                ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)content).Children).Add((Avalonia.Controls.Control)MainWindow.Card(w));
+                Avalonia.Controls.StackPanel memoryPanel = MainWindow.Stack();
+                memoryPanel.Children.Add(MainWindow.Text("Minecraft Belleği", 15, "#F0F4F5"));
+                memoryPanel.Children.Add(MainWindow.Text("Oyuna ayrılacak bellek miktarı · MB", 12, "#98AFB7"));
+                memoryPanel.Children.Add(memory);
+                content.Children.Add(MainWindow.Card(memoryPanel));
+                Avalonia.Controls.StackPanel displayPanel = MainWindow.Stack();
+                displayPanel.Children.Add(MainWindow.Text("Ekran ve Çözünürlük", 15, "#F0F4F5"));
+                Avalonia.Controls.StackPanel sizeRow = MainWindow.Row();
+                sizeRow.Children.Add(width);
+                sizeRow.Children.Add(MainWindow.Text("×", 13, "#98AFB7"));
+                sizeRow.Children.Add(height);
+                displayPanel.Children.Add(sizeRow);
+                displayPanel.Children.Add(full);
+                displayPanel.Children.Add(motion);
+                displayPanel.Children.Add(owner.Button("Değişiklikleri kaydet", SaveDisplaySettings));
+                content.Children.Add(MainWindow.Card(displayPanel));
             }
             else
             {
-                Avalonia.Controls.StackPanel y = MainWindow.Stack();
-                ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)y).Children).Add((Avalonia.Controls.Control)MainWindow.Text("Minecraft Dosyaları", 15, "#F0F4F5"));
-                ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)y).Children).Add((Avalonia.Controls.Control)MainWindow.Text("Oyun dosyaları başlatma sırasında doğrulanır.", 13, "#98AFB7"));
-                ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)y).Children).Add((Avalonia.Controls.Control)owner.Button("Oyun klasörünü aç", new System.Action(owner.OpenGameFolder)));
-                ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)y).Children).Add((Avalonia.Controls.Control)owner.Button("RPC bağımlılığını doğrula", new System.Action(VerifyRpc)));
-                ((Avalonia.Collections.AvaloniaList<Avalonia.Controls.Control>)((Avalonia.Controls.Panel)content).Children).Add((Avalonia.Controls.Control)MainWindow.Card(y));
+                Avalonia.Controls.StackPanel filesPanel = MainWindow.Stack();
+                filesPanel.Children.Add(MainWindow.Text("Minecraft Dosyaları", 15, "#F0F4F5"));
+                filesPanel.Children.Add(MainWindow.Text("Oyun dosyaları başlatma sırasında doğrulanır.", 13, "#98AFB7"));
+                filesPanel.Children.Add(owner.Button("Oyun klasörünü aç", owner.OpenGameFolder));
+                filesPanel.Children.Add(owner.Button("RPC bağımlılığını doğrula", VerifyRpc));
+                content.Children.Add(MainWindow.Card(filesPanel));
             }
 
             // Each rebuilt section starts scrolled to the top instead of keeping the previous
@@ -237,16 +230,16 @@ public sealed partial class MainWindow : Window
 
     private sealed class ChoiceHandler
     {
-        public System.ValueTuple<string, string, bool, System.Action> choice;
+        public (string Title, string Summary, bool Selected, System.Action Apply) choice;
         public Avalonia.Controls.RadioButton row;
         public MainWindow.SettingsPage page;
-        internal void OnCheckedChanged(object a, Avalonia.Interactivity.RoutedEventArgs b)
+        internal void OnCheckedChanged(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
             // Checking one radio button also raises this event for the button it unchecks. Only
             // the newly checked row applies its action, so each change saves once.
-            if (((Avalonia.Controls.Primitives.ToggleButton)row).IsChecked.GetValueOrDefault())
+            if (row.IsChecked.GetValueOrDefault())
             {
-                choice.Item4.Invoke();
+                choice.Apply.Invoke();
                 page.owner.settings.Save();
                 // The section is rebuilt so that every card's border and background colours, which
                 // are fixed only when the card is built, follow the new choice.
@@ -295,11 +288,11 @@ public sealed partial class MainWindow : Window
             return owner.chatOverlayOpen && owner.selected == "chat" && owner.generation == chatGeneration;
         }
 
-        internal void OnOverlayPressed(object a, Avalonia.Input.PointerPressedEventArgs e)
+        internal void OnOverlayPressed(object? sender, Avalonia.Input.PointerPressedEventArgs e)
         {
             // Only presses on the backdrop itself close the chat. Presses that bubble up from the
             // panel inside it have a different Source and are ignored.
-            if ((object)((Avalonia.Interactivity.RoutedEventArgs)e).Source == (object)overlay)
+            if (e.Source == overlay)
             {
                 owner.CloseChat(true);
             }
@@ -327,56 +320,45 @@ public sealed partial class MainWindow : Window
             owner.CloseChat(true);
         }
 
-        internal void OnOptionsClick(object a, Avalonia.Interactivity.RoutedEventArgs b)
+        internal void OnOptionsClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
             // The menu is rebuilt on every click so its headers show the current pin and mute
             // state. With no chat client the entries show the unpinned and unmuted wording and are
             // disabled.
-            Avalonia.Controls.MenuItem i = new Avalonia.Controls.MenuItem();
-            ((Avalonia.Controls.Primitives.HeaderedSelectingItemsControl)i).Header = (object)((owner.chat?.Preferences.Pinned(peer) ?? false) ? "Sabitlemeyi kaldır" : "Sohbeti sabitle");
-            ((Avalonia.Input.InputElement)i).IsEnabled = (object)owner.chat != null;
-            Avalonia.Controls.MenuItem c = i;
-            Avalonia.Controls.MenuItem w = c;
-            System.EventHandler<Avalonia.Interactivity.RoutedEventArgs> @as = pinHandler;
-            Avalonia.Controls.MenuItem e;
-            System.EventHandler<Avalonia.Interactivity.RoutedEventArgs> f;
+            Avalonia.Controls.MenuItem pin = new Avalonia.Controls.MenuItem();
+            pin.Header = ((owner.chat?.Preferences.Pinned(peer) ?? false) ? "Sabitlemeyi kaldır" : "Sohbeti sabitle");
+            pin.IsEnabled = owner.chat != null;
             // The handlers are created once and cached, so every rebuilt menu item subscribes the
             // same delegate instance.
-            if (@as == null)
+            if (pinHandler == null)
             {
-                pinHandler = f = new System.EventHandler<Avalonia.Interactivity.RoutedEventArgs>(TogglePin);
-                @as = f;
+                pinHandler = TogglePin;
             }
 
-            w.Click += @as;
-            Avalonia.Controls.MenuItem by = new Avalonia.Controls.MenuItem();
-            ((Avalonia.Controls.Primitives.HeaderedSelectingItemsControl)by).Header = (object)((owner.chat?.Preferences.Muted(peer) ?? false) ? "Bildirimleri aç" : "Sohbeti sessize al");
-            ((Avalonia.Input.InputElement)by).IsEnabled = (object)owner.chat != null;
-            e = by;
-            Avalonia.Controls.MenuItem @if = e;
-            System.EventHandler<Avalonia.Interactivity.RoutedEventArgs> on = muteHandler;
-            if (on == null)
+            pin.Click += pinHandler;
+            Avalonia.Controls.MenuItem mute = new Avalonia.Controls.MenuItem();
+            mute.Header = ((owner.chat?.Preferences.Muted(peer) ?? false) ? "Bildirimleri aç" : "Sohbeti sessize al");
+            mute.IsEnabled = owner.chat != null;
+            if (muteHandler == null)
             {
-                muteHandler = f = new System.EventHandler<Avalonia.Interactivity.RoutedEventArgs>(ToggleMute);
-                on = f;
+                muteHandler = ToggleMute;
             }
 
-            @if.Click += on;
-            Avalonia.Controls.Button @or = options;
-            Avalonia.Controls.ContextMenu h = new Avalonia.Controls.ContextMenu();
-            ((Avalonia.Controls.ItemsControl)h).ItemsSource = (System.Collections.IEnumerable)new Avalonia.Controls.MenuItem[] { c, e };
-            ((Avalonia.Controls.Control)@or).ContextMenu = h;
-            ((Avalonia.Controls.Control)options).ContextMenu.Open((Avalonia.Controls.Control)options);
+            mute.Click += muteHandler;
+            Avalonia.Controls.ContextMenu menu = new Avalonia.Controls.ContextMenu();
+            menu.ItemsSource = new Avalonia.Controls.MenuItem[] { pin, mute };
+            options.ContextMenu = menu;
+            options.ContextMenu.Open(options);
         }
 
-        internal void TogglePin(object a, Avalonia.Interactivity.RoutedEventArgs b)
+        internal void TogglePin(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
             // The flag picks the preference: true toggles pinning and false toggles muting.
             // Nothing happens when there is no chat client.
             owner.chat?.TogglePreference(peer, true);
         }
 
-        internal void ToggleMute(object a, Avalonia.Interactivity.RoutedEventArgs b)
+        internal void ToggleMute(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
             owner.chat?.TogglePreference(peer, false);
         }
@@ -384,40 +366,37 @@ public sealed partial class MainWindow : Window
         internal async System.Threading.Tasks.Task LoadOlderSafely()
         {
             // The LoadOlder delegate is created on first use and reused afterwards.
-            System.Func<System.Threading.Tasks.Task> f = loadOlder;
-            if (f == null)
+            if (loadOlder == null)
             {
-                loadOlder = f = new System.Func<System.Threading.Tasks.Task>(LoadOlder);
+                loadOlder = LoadOlder;
             }
 
-            await owner.Safe(f);
+            await owner.Safe(loadOlder);
         }
 
         internal System.Threading.Tasks.Task LoadOlder()
         {
-            long? f;
+            long? before;
             // With nothing loaded yet, the cursor is null. Otherwise it is the smallest loaded
             // message Id, for example 17 when the Ids 17, 20 and 25 are loaded.
             if (loaded.Count <= 0)
             {
-                long? a;
-                a = default(long?);
-                f = a;
+                before = null;
             }
             else
             {
-                f = new long?(System.Linq.Enumerable.Min(loaded, (MimeRen.Services.ChatClient.Message m) => m.Id));
+                before = System.Linq.Enumerable.Min(loaded, (MimeRen.Services.ChatClient.Message m) => m.Id);
             }
 
-            return LoadHistory(f);
+            return LoadHistory(before);
         }
 
         internal void UpdateSendEnabled()
         {
-            ((Avalonia.Input.InputElement)send).IsEnabled = (object)owner.chat != null && !sending && !string.IsNullOrWhiteSpace(draft.Text);
+            send.IsEnabled = owner.chat != null && !sending && !string.IsNullOrWhiteSpace(draft.Text);
         }
 
-        internal void OnDraftChanged(object a, Avalonia.Controls.TextChangedEventArgs b)
+        internal void OnDraftChanged(object? sender, Avalonia.Controls.TextChangedEventArgs e)
         {
             UpdateSendEnabled();
             // The draft is saved on every change, and a cleared draft is saved as an empty string
@@ -426,23 +405,23 @@ public sealed partial class MainWindow : Window
             // Typing notices are throttled to one every 3 seconds and are never sent for a blank
             // draft. lastTyping starts at its default, the minimum date, so the first keystroke
             // sends a notice at once.
-            if ((object)owner.chat != null && !string.IsNullOrWhiteSpace(draft.Text) && System.DateTimeOffset.UtcNow - lastTyping > System.TimeSpan.FromSeconds(3.0))
+            if (owner.chat != null && !string.IsNullOrWhiteSpace(draft.Text) && System.DateTimeOffset.UtcNow - lastTyping > System.TimeSpan.FromSeconds(3.0))
             {
                 lastTyping = System.DateTimeOffset.UtcNow;
                 owner.chat.SendTyping(peer, owner.lifetime.Token);
             }
         }
 
-        internal async void OnSendClick(object a, Avalonia.Interactivity.RoutedEventArgs b)
+        internal async void OnSendClick(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
         {
             await SendMessage();
         }
 
-        internal void OnKeyDown(object a, Avalonia.Input.KeyEventArgs e)
+        internal void OnKeyDown(object? sender, Avalonia.Input.KeyEventArgs e)
         {
             if (e.Key == Avalonia.Input.Key.Escape)
             {
-                ((Avalonia.Interactivity.RoutedEventArgs)e).Handled = true;
+                e.Handled = true;
                 owner.CloseChat(true);
             }
         }
@@ -452,7 +431,7 @@ public sealed partial class MainWindow : Window
             // The two name slots swap on odd indices and the Ids are 1-based. For example, i = 0
             // gives Id 1, one minute after the fixed base time, with the key "preview-1", and i =
             // 3 gives Id 4 with the names swapped.
-            return new MimeRen.Services.ChatClient.Message(i + 1, (i % 2 == 1) ? "Atlas" : peer, (i % 2 == 1) ? peer : "Atlas", text, new System.DateTime(2026, 10, 10, 14, 0, 0).AddMinutes((double)(i + 1)), "preview-" + (i + 1).ToString());
+            return new MimeRen.Services.ChatClient.Message(i + 1, (i % 2 == 1) ? "Atlas" : peer, (i % 2 == 1) ? peer : "Atlas", text, new System.DateTime(2026, 10, 10, 14, 0, 0).AddMinutes(i + 1), "preview-" + (i + 1).ToString());
         }
 
         internal bool MatchesConversation(MimeRen.Services.ChatClient.Conversation c)
@@ -475,14 +454,14 @@ public sealed partial class MainWindow : Window
             {
                 await LoadHistory();
             }
-            catch (System.Exception c)
+            catch (System.Exception exception)
             {
                 // The await may outlast the overlay, so activity is checked again before the error
                 // text is written.
                 if (IsActive())
                 {
-                    error.Text = c.Message;
-                    ((Avalonia.Visual)error).IsVisible = true;
+                    error.Text = exception.Message;
+                    error.IsVisible = true;
                 }
             }
         }
