@@ -210,12 +210,12 @@ public sealed partial class MainWindow
                 // Below 760 px wide the side column collapses to zero and hides, and the card is
                 // centred at most 420 px wide. Wider windows give the card a fixed 420 px column
                 // and let it stretch.
-                bool flag = layout.Bounds.Width < 760.0;
-                layout.ColumnDefinitions = new global::Avalonia.Controls.ColumnDefinitions(flag ? "0,*" : "*,420");
-                layout.ColumnSpacing = ((!flag) ? 32 : 0);
-                layout.Children[0].IsVisible = !flag;
-                card.HorizontalAlignment = (flag ? global::Avalonia.Layout.HorizontalAlignment.Center : global::Avalonia.Layout.HorizontalAlignment.Stretch);
-                card.Width = (flag ? global::System.Math.Min(420.0, layout.Bounds.Width) : double.NaN);
+                bool narrow = layout.Bounds.Width < 760.0;
+                layout.ColumnDefinitions = new global::Avalonia.Controls.ColumnDefinitions(narrow ? "0,*" : "*,420");
+                layout.ColumnSpacing = ((!narrow) ? 32 : 0);
+                layout.Children[0].IsVisible = !narrow;
+                card.HorizontalAlignment = (narrow ? global::Avalonia.Layout.HorizontalAlignment.Center : global::Avalonia.Layout.HorizontalAlignment.Stretch);
+                card.Width = (narrow ? global::System.Math.Min(420.0, layout.Bounds.Width) : double.NaN);
             }
         }
     }
@@ -284,7 +284,7 @@ public sealed partial class MainWindow
                     break;
             }
 
-            global::System.Text.Json.JsonElement jsonElement = await window.catalog.Search(window.contentQuery, window.contentKind, window.contentPage, sortValue);
+            global::System.Text.Json.JsonElement results = await window.catalog.Search(window.contentQuery, window.contentKind, window.contentPage, sortValue);
             if (current != window.generation || request != window.discoveryRequest)
             {
                 return;
@@ -293,7 +293,7 @@ public sealed partial class MainWindow
             grid.Children.Clear();
             grid.RowDefinitions.Clear();
             int index = 0;
-            foreach (global::System.Text.Json.JsonElement item in jsonElement.GetProperty("hits").EnumerateArray())
+            foreach (global::System.Text.Json.JsonElement item in results.GetProperty("hits").EnumerateArray())
             {
                 // Clone detaches the element from the parsed document so the card can keep it
                 // after this result is gone.
@@ -310,8 +310,8 @@ public sealed partial class MainWindow
             previous.IsEnabled = window.contentPage > 0;
             // Pages hold 10 hits. On page index 2 with 30 total hits, 30 < 30 is false, so "next"
             // is disabled.
-            next.IsEnabled = (window.contentPage + 1) * 10 < jsonElement.GetProperty("total_hits").GetInt64();
-            window.Notice($"Sayfa {window.contentPage + 1} · {jsonElement.GetProperty("total_hits").GetInt64():N0} sonuç");
+            next.IsEnabled = (window.contentPage + 1) * 10 < results.GetProperty("total_hits").GetInt64();
+            window.Notice($"Sayfa {window.contentPage + 1} · {results.GetProperty("total_hits").GetInt64():N0} sonuç");
         }
     }
 
@@ -370,10 +370,10 @@ public sealed partial class MainWindow
             }
 
             global::System.Text.Json.JsonElement selectedVersion = available[versions.SelectedIndex];
-            global::System.Text.Json.JsonElement jsonElement = global::MimeRen.Services.ContentCatalog.FileOf(selectedVersion, kind);
+            global::System.Text.Json.JsonElement file = global::MimeRen.Services.ContentCatalog.FileOf(selectedVersion, kind);
             // Matches first by the selected version's file name locally; only when that finds
             // nothing is a network lookup by project id tried.
-            installed = window.catalog.Installations.Find(id, kind, slug, jsonElement.GetProperty("filename").GetString());
+            installed = window.catalog.Installations.Find(id, kind, slug, file.GetProperty("filename").GetString());
             if (installed == null)
             {
                 using global::System.Net.Http.HttpClient http = global::MimeRen.Services.SignedUpdates.CreateClient();
@@ -387,11 +387,11 @@ public sealed partial class MainWindow
                 return;
             }
 
-            string installedVersionId = selectedVersion.GetProperty("id").GetString();
+            string selectedVersionId = selectedVersion.GetProperty("id").GetString();
             // The install button is disabled only when the installed version is exactly the
             // selected one; another installed version offers "install this version".
-            install.Content = ((installed?.VersionId == installedVersionId) ? "✓ Yüklü" : ((installed == null) ? "Yükle" : "Bu sürümü yükle"));
-            install.IsEnabled = installed?.VersionId != installedVersionId;
+            install.Content = ((installed?.VersionId == selectedVersionId) ? "✓ Yüklü" : ((installed == null) ? "Yükle" : "Bu sürümü yükle"));
+            install.IsEnabled = installed?.VersionId != selectedVersionId;
             remove.IsVisible = installed != null;
             hint.Text = "Minecraft 26.2 · " + ((kind == "mod") ? "Fabric" : ((kind == "shader") ? "Iris" : "Kaynak paketi"));
         }
