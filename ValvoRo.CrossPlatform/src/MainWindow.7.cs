@@ -26,10 +26,10 @@ public sealed partial class MainWindow : Window
     Grid hero = new() { ClipToBounds = true };
     hero.Children.Add(Asset("background.png"));
     hero.Children.Add(new Border { Background = new LinearGradientBrush { StartPoint = new(0, 0, RelativeUnit.Relative), EndPoint = new(1, 0, RelativeUnit.Relative), GradientStops = { new(MacPalette.Parse("#EF172124"), .0), new(MacPalette.Parse("#BC172124"), .48), new(MacPalette.Parse("#30142020"), 1) } } });
-    StackPanel p = Stack(); p.Spacing = 0; p.Margin = new(MacDesign ? 24 : 30, MacDesign ? 24 : 32, 26, 24);
-    p.Children.Add(Text("VALVORO CLIENT", 10, "#8BBFA9"));
+    StackPanel heroText = Stack(); heroText.Spacing = 0; heroText.Margin = new(MacDesign ? 24 : 30, MacDesign ? 24 : 32, 26, 24);
+    heroText.Children.Add(Text("VALVORO CLIENT", 10, "#8BBFA9"));
     TextBlock title = Text(MacDesign ? "Dünyan seni bekliyor." : "Dünyana geri dön.", MacDesign ? 30 : 34, "#F0F5F3"); title.FontWeight = FontWeight.Bold; title.Margin = new(0, MacDesign ? 12 : 18, 0, MacDesign ? 10 : 14);
-    p.Children.Add(title); TextBlock sub = Text("Arkadaşların, modların ve bir sonraki maceran.", 13, "#ACB8BA"); sub.Margin = new(0, 0, 0, MacDesign ? 18 : 24); p.Children.Add(sub);
+    heroText.Children.Add(title); TextBlock sub = Text("Arkadaşların, modların ve bir sonraki maceran.", 13, "#ACB8BA"); sub.Margin = new(0, 0, 0, MacDesign ? 18 : 24); heroText.Children.Add(sub);
     // The label reflects game.Running only when the page is built; homePlay keeps the button so it
     // can be changed later.
     Button play = Button(game.Running ? "OYUN AÇIK" : "▷  OYNA", Launch); homePlay = play; play.Classes.Add("primary"); play.Width = MacDesign ? 192 : 250; play.Height = MacDesign ? 44 : 60;
@@ -47,17 +47,17 @@ public sealed partial class MainWindow : Window
         homeProgress = new Border { Child = loadPanel, Background = Brush("#1C302B"), CornerRadius = new(9), Padding = new(14), MinHeight = 90, IsVisible = false };
         playHolder.Children.Add(homeProgress);
         // On the Mac layout the holder is placed in the strip's third column below instead.
-        if (!MacDesign) p.Children.Add(playHolder);
+        if (!MacDesign) heroText.Children.Add(playHolder);
     TextBlock verText = Text("Minecraft 26.2 · Fabric · ValvoRo Core", 11, "#96A8A9"); verText.Margin = new(0, 14, 0, 0);
-    p.Children.Add(verText); ReleaseFields();
+    heroText.Children.Add(verText); ReleaseFields();
         // feedback is one shared field that is placed again each time this page is built, so its
         // font and colour are reset for the current design.
         feedback.FontSize = MacDesign ? 11 : 12; feedback.FontWeight = FontWeight.Normal;
         feedback.Foreground = Brush(MacDesign ? "#92969F" : "#98AFB7");
-        p.Children.Add(feedback); hero.Children.Add(p);
+        heroText.Children.Add(feedback); hero.Children.Add(heroText);
     Border heroBox = new Border { Child = hero, CornerRadius = new(18), BorderBrush = Brush("#2B383B"), BorderThickness = new(1), ClipToBounds = true };
         if (MacDesign) {
-            p.Children.Clear(); hero.Children.Clear();
+            heroText.Children.Clear(); hero.Children.Clear();
             hero.ColumnDefinitions = new("116,*,192"); hero.ColumnSpacing = 18;
             heroBox.Name = "MacLaunchStrip"; heroBox.Padding = new(16); heroBox.CornerRadius = new(14); heroBox.Background = Brush("#1B292E");
             Border icon = new Border { Child = Asset("background.png"), Width = 104, Height = 104, CornerRadius = new(10), ClipToBounds = true, HorizontalAlignment = HorizontalAlignment.Left };
