@@ -82,14 +82,14 @@ public sealed partial class MainWindow : Window
         headline.Margin = new(15, 7, 15, 0);
         Grid.SetRow(headline, 1);
         cell.Children.Add(headline);
-        var parag = Clamped(summary, 12, 2, "#9FB3BC");
-        parag.LineHeight = 19;
+        var paragraph = Clamped(summary, 12, 2, "#9FB3BC");
+        paragraph.LineHeight = 19;
         // 38 is two lines at a LineHeight of 19, which holds the summary to the two lines the
         // clamp allows.
-        parag.MaxHeight = 38;
-        parag.Margin = new(15, 0, 15, 15);
-        Grid.SetRow(parag, 2);
-        cell.Children.Add(parag);
+        paragraph.MaxHeight = 38;
+        paragraph.Margin = new(15, 0, 15, 15);
+        Grid.SetRow(paragraph, 2);
+        cell.Children.Add(paragraph);
         var btn = Button("", () => { if (url is not null) OpenUrl(url); });
         btn.Content = cell;
         btn.Padding = new(0);
