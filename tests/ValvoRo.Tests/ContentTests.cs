@@ -3,7 +3,7 @@ using MimeRen.Services;
 
 namespace ValvoRo.Tests;
 
-/// <summary>Discover (job 10), install and remove content (job 11) and Play's mod repair, against the Modrinth stand-in.</summary>
+/// <summary>Discover, install and remove content, and Play's mod repair, against the Modrinth stand-in.</summary>
 public class ContentTests
 {
     static string Id(JsonElement result, string slug) =>
