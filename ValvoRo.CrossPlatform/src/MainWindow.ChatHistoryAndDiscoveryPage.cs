@@ -104,7 +104,7 @@ public sealed partial class MainWindow
                     }
                 }, global::Avalonia.Threading.DispatcherPriority.Loaded);
                 firstLoad = false;
-                global::MimeRen.Services.ChatClient.Conversation conversation = ((owner.chat != null) ? owner.chat.Conversations.FirstOrDefault((global::MimeRen.Services.ChatClient.Conversation c) => c.Name.Equals(peer, global::System.StringComparison.OrdinalIgnoreCase)) : null);
+                global::MimeRen.Services.ChatClient.Conversation conversation = owner.chat?.Conversations.FirstOrDefault((global::MimeRen.Services.ChatClient.Conversation c) => c.Name.Equals(peer, global::System.StringComparison.OrdinalIgnoreCase));
                 // Read marks are only sent while the window is active and the server reports
                 // unread messages, so a background refresh does not clear them.
                 if (conversation == null || loaded.Count <= 0 || conversation.Unread <= 0 || !owner.IsActive)

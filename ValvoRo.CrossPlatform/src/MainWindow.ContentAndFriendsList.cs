@@ -212,8 +212,8 @@ public sealed partial class MainWindow : Window
             person.Children.Add(Text(f.Online ? $"Oyunda · {f.Server}"
                 : f.InClient ? "Client" : LastSeen(f.LastSeen), 11,
                 f.Online || f.InClient ? "#73D9AE" : "#91A5AC"));
-            var local = chat?.Conversations.FirstOrDefault(c => c.Name.Equals(f.Name, StringComparison.OrdinalIgnoreCase));
-            if (local?.Unread > 0) person.Children.Add(Text($"{local.Unread} okunmamış · {local.LastText}", 11, "#83DBB7"));
+            var conversation = chat?.Conversations.FirstOrDefault(c => c.Name.Equals(f.Name, StringComparison.OrdinalIgnoreCase));
+            if (conversation?.Unread > 0) person.Children.Add(Text($"{conversation.Unread} okunmamış · {conversation.LastText}", 11, "#83DBB7"));
             Grid.SetColumn(person, 1);
             row.Children.Add(person);
             var actions = Row();
